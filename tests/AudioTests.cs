@@ -1,0 +1,34 @@
+using System.Linq;
+using Spacefight.Audio;
+using UnityEngine;
+using Xunit;
+
+namespace Spacefight.Tests
+{
+    public class AudioTests : GameTest
+    {
+        [Fact]
+        public void FirstCueBuildsTheHostAndPlaysOnAVoiceUntilF4Mutes()
+        {
+            Host.Start();
+            new GameObject("Listener").AddComponent<AudioListener>();
+            Assert.Null(Object.FindObjectOfType<GameAudioHost>());
+
+            GameAudio.CannonShot(Vector3.zero);
+            GameAudioHost host = Object.FindObjectOfType<GameAudioHost>();
+            Assert.NotNull(host);
+            AudioSource[] voices = host.GetComponentsInChildren<AudioSource>();
+            Assert.Equal(16, voices.Length);
+            Assert.Contains(voices, v => v.isPlaying);
+
+            Host.KeyDown(KeyCode.F4);
+            Host.Step();
+
+            Assert.True(GameAudio.Muted);
+            Assert.DoesNotContain(voices, v => v.isPlaying);
+            Assert.Contains(Host.DrawnText, t => t.Value.Contains("AUDIO MUTED"));
+            GameAudio.ExplosionLarge(Vector3.zero);
+            Assert.DoesNotContain(voices, v => v.isPlaying);
+        }
+    }
+}

@@ -38,6 +38,8 @@ namespace Spacefight.Game
         public bool IsFinished => State != BattleState.Fighting;
         /// <summary>开启 / 关闭临时结果横幅</summary>
         public void SetTemporaryBanner(bool value) => showTemporaryBanner = value;
+        /// <summary>设置玩家根物体。Awake 读取它，所以要在物体激活前调用。</summary>
+        public void SetPlayerRoot(Transform root) => playerRoot = root;
 
         private void Awake()
         {

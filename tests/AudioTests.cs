@@ -30,5 +30,18 @@ namespace Spacefight.Tests
             GameAudio.ExplosionLarge(Vector3.zero);
             Assert.DoesNotContain(voices, v => v.isPlaying);
         }
+
+        [Fact]
+        public void EveryOneShotClipEndsInSilence()
+        {
+            foreach (Sfx id in System.Enum.GetValues(typeof(Sfx)).Cast<Sfx>().Where(id => id != Sfx.EngineLoop))
+            {
+                AudioClip clip = SfxSynth.Create(id);
+                var samples = new float[clip.samples];
+                clip.GetData(samples, 0);
+                Assert.Equal(0f, samples[samples.Length - 1]);
+                Assert.True(System.Math.Abs(samples[samples.Length - 2]) < 0.01f, id.ToString());
+            }
+        }
     }
 }

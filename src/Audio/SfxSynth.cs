@@ -464,7 +464,7 @@ namespace Spacefight.Audio
             }
             for (int i = 0; i < tail; i++)
             {
-                buf[buf.Length - tail + i] *= i / (float)tail;
+                buf[buf.Length - tail + i] *= (tail - 1 - i) / (float)(tail - 1);
             }
         }
     }

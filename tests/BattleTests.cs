@@ -7,6 +7,7 @@ using Spacefight.Core;
 using Spacefight.Effects;
 using Spacefight.Game;
 using Spacefight.Ship;
+using Spacefight.Sky;
 using Spacefight.Weapons;
 using UnityEngine;
 using Xunit;
@@ -74,15 +75,35 @@ namespace Spacefight.Tests
         }
 
         [Fact]
-        public void MouseStickEngagesAtStartAndTabOrEscapeReleasesIt()
+        public void MouseStickEngagesAtStartSteersRecentresAndReleases()
         {
             var stick = StartBattle().GetComponent<MouseFlightStick>();
             Assert.True(stick.Engaged);
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
 
+            // 10 px a frame to the right for 10 frames is half of the 200 px full deflection.
+            Host.SetMouse(1f, 0f);
+            Host.Step(10);
+            Host.SetMouse(0f, 0f);
+            Host.Step();
+            Assert.InRange(stick.Deflection.x, 0.4f, 0.5f);
+            Tap(KeyCode.R);
+            Assert.Equal(Vector2.zero, stick.Deflection);
+
+            // Left alone, the stick creeps back to the centre.
+            Host.SetMouse(1f, 0f);
+            Host.Step(10);
+            Host.SetMouse(0f, 0f);
+            Host.RunSeconds(0.5f);
+            float held = stick.Deflection.x;
+            Host.RunSeconds(0.5f);
+            Assert.True(stick.AutoCentering);
+            Assert.InRange(stick.Deflection.x, held - 0.3f, held - 0.15f);
+
             Tap(KeyCode.Tab);
             Assert.False(stick.Engaged);
             Assert.Equal(CursorLockMode.None, Cursor.lockState);
+            Assert.True(Drawn("MOUSE FLIGHT OFF"));
             Tap(KeyCode.Tab);
             Assert.True(stick.Engaged);
             Tap(KeyCode.Escape);
@@ -135,6 +156,7 @@ namespace Spacefight.Tests
             Assert.Equal(0, spawner.WaveIndex);
             Assert.False(player.GetComponent<PlayerShipMotor>().enabled);
             Assert.False(player.GetComponent<PlayerWeaponInput>().enabled);
+            Assert.False(player.GetComponent<MouseFlightStick>().Engaged);
             Assert.True(Drawn("DEFEAT"));
 
             Tap(KeyCode.F3);
@@ -142,6 +164,21 @@ namespace Spacefight.Tests
             Tap(KeyCode.F4);
             Assert.True(GameAudio.Muted);
             Assert.True(Drawn("AUDIO MUTED"));
+        }
+
+        [Fact]
+        public void SkyFollowsTheCameraAndDrifts()
+        {
+            GameObject player = StartBattle();
+            var sky = Object.FindObjectOfType<SkyEnvironment>();
+            var shell = sky.GetComponentInChildren<SkyDrift>();
+            Vector3 before = shell.transform.forward;
+
+            player.transform.position = new Vector3(300f, -40f, 900f);
+            Host.RunSeconds(2f);
+
+            Assert.Equal(Camera.main.transform.position, sky.transform.position);
+            Assert.True(Vector3.Angle(before, shell.transform.forward) > 0.2f);
         }
     }
 }

@@ -1,5 +1,6 @@
 using Spacefight.AI;
 using Spacefight.Core;
+using Spacefight.DebugTools;
 using Spacefight.Effects;
 using UnityEngine;
 using Xunit;
@@ -58,6 +59,17 @@ namespace Spacefight.Tests
             Assert.True(ship != null);
             Host.RunSeconds(0.5f);
             Assert.True(ship == null);
+        }
+
+        [Fact]
+        public void LegacyDamageTestPanelRemovesItsObject()
+        {
+            Host.Start();
+            var host = new GameObject("Legacy");
+            host.AddComponent<Health>();
+            host.AddComponent<DamageTestPanel>();
+            Host.Step();
+            Assert.True(host == null);
         }
     }
 }

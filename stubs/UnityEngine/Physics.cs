@@ -1,6 +1,7 @@
-// Stand-in for Unity's engine API (not Unity): the physics types the game declares against.
-// Bodies hold their settings and velocities; simulation and queries are not in this stand-in yet:
-// bodies do not move on their own and queries find nothing.
+// Stand-in for Unity's engine API (not Unity): the physics types the game uses. Bodies move each
+// fixed step, colliders touch and bounce, and the queries below look at the live colliders; the
+// work itself is in PhysicsWorld.cs.
+using System;
 using System.Collections.Generic;
 
 namespace UnityEngine
@@ -35,6 +36,8 @@ namespace UnityEngine
     {
         private Vector3 _queuedAcceleration;
 
+        internal Rigidbody() => PhysicsWorld.bodies.Add(this);
+
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
@@ -65,17 +68,41 @@ namespace UnityEngine
         public void AddForce(Vector3 force, ForceMode mode) => _queuedAcceleration += force;
 
         public void MoveRotation(Quaternion rot) => rotation = rot;
+
+        /// <summary>Queued forces, then drag, then the move; kinematic bodies stay put.</summary>
+        internal void Integrate(float dt)
+        {
+            Vector3 acceleration = _queuedAcceleration;
+            _queuedAcceleration = Vector3.zero;
+            if (isKinematic) return;
+            velocity = (velocity + acceleration * dt) / (1f + drag * dt);
+            angularVelocity /= 1f + angularDrag * dt;
+            position += velocity * dt;
+            float spin = angularVelocity.magnitude;
+            if (spin > 0f) rotation = Quaternion.AngleAxis(spin * dt * Mathf.Rad2Deg, angularVelocity) * rotation;
+        }
     }
 
     public class Collider : Component
     {
+        internal Collider() => PhysicsWorld.colliders.Add(this);
+
         public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public PhysicMaterial material { get; set; }
 
-        public Bounds bounds => new Bounds(transform.position, Vector3.zero);
+        /// <summary>The world axis-aligned box around the shape.</summary>
+        public Bounds bounds
+        {
+            get
+            {
+                Shape.Of(this).Bounds(out Vector3 min, out Vector3 max);
+                return new Bounds((min + max) * 0.5f, max - min);
+            }
+        }
 
-        public Vector3 ClosestPoint(Vector3 position) => transform.position;
+        /// <summary>The position itself when inside, else the nearest point on the surface.</summary>
+        public Vector3 ClosestPoint(Vector3 position) => Shape.Of(this).Closest(position);
     }
 
     public sealed class BoxCollider : Collider
@@ -97,7 +124,17 @@ namespace UnityEngine
         public Vector3 normal { get; internal set; }
         public float distance { get; internal set; }
         public Collider collider { get; internal set; }
-        public Transform transform => collider != null ? collider.transform : null;
+
+        /// <summary>The attached Rigidbody's transform when there is one, else the collider's.</summary>
+        public Transform transform
+        {
+            get
+            {
+                if (collider == null) return null;
+                Rigidbody body = PhysicsWorld.BodyOf(collider);
+                return body != null ? body.transform : collider.transform;
+            }
+        }
     }
 
     public struct ContactPoint
@@ -118,25 +155,58 @@ namespace UnityEngine
 
     public static class Physics
     {
-        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        /// <summary>The nearest hit; a ray that starts inside a collider does not report it.</summary>
+        public static bool Raycast(Vector3 origin, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            Cast(origin, 0f, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        /// <summary>The nearest hit; colliders the sphere touches at its start are not reported.</summary>
+        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) =>
+            Cast(origin, radius, direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
+
+        /// <summary>Every hit, unordered, up to the buffer's length; ones touching at the start at distance 0.</summary>
+        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            hitInfo = default;
-            return false;
+            int count = 0;
+            foreach (Collider c in PhysicsWorld.Query(layerMask, queryTriggerInteraction))
+            {
+                if (count == results.Length) break;
+                if (PhysicsWorld.Sweep(c, origin, radius, direction, maxDistance, out RaycastHit hit, out _)) results[count++] = hit;
+            }
+            return count;
         }
 
-        public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        /// <summary>Every collider whose shape lies within radius of position.</summary>
+        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
         {
-            hitInfo = default;
-            return false;
+            var found = new List<Collider>();
+            foreach (Collider c in PhysicsWorld.Query(layerMask, queryTriggerInteraction))
+                if (Shape.Of(c).Distance(position) <= radius) found.Add(c);
+            return found.ToArray();
         }
 
-        public static int SphereCastNonAlloc(Vector3 origin, float radius, Vector3 direction, RaycastHit[] results, float maxDistance, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
+        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction)
+        {
+            Collider[] found = OverlapSphere(position, radius, layerMask, queryTriggerInteraction);
+            int count = Math.Min(found.Length, results.Length);
+            Array.Copy(found, results, count);
+            return count;
+        }
 
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => new Collider[0];
+        private static bool Cast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo, float maxDistance, int layerMask, QueryTriggerInteraction triggers)
+        {
+            hitInfo = default;
+            bool found = false;
+            foreach (Collider c in PhysicsWorld.Query(layerMask, triggers))
+            {
+                if (!PhysicsWorld.Sweep(c, origin, radius, direction, maxDistance, out RaycastHit hit, out bool starting) || starting) continue;
+                if (found && hit.distance >= hitInfo.distance) continue;
+                hitInfo = hit;
+                found = true;
+            }
+            return found;
+        }
 
-        public static int OverlapSphereNonAlloc(Vector3 position, float radius, Collider[] results, int layerMask, QueryTriggerInteraction queryTriggerInteraction) => 0;
-
-        /// <summary>One fixed step. Nothing is simulated in this stand-in yet.</summary>
-        internal static void Simulate(float step) { }
+        /// <summary>One fixed step, after the FixedUpdate pass.</summary>
+        internal static void Simulate(float step) => PhysicsWorld.Step(step);
     }
 }

@@ -17,22 +17,6 @@ namespace Spacefight.Tests
     /// <summary>The battle as the game's own start builds it.</summary>
     public class BattleTests : GameTest
     {
-        private static GameObject StartBattle()
-        {
-            Host.Start(typeof(BattleFlow).Assembly);
-            Host.Step(3);
-            return GameObject.FindGameObjectWithTag("Player");
-        }
-
-        private static void Tap(KeyCode key)
-        {
-            Host.KeyDown(key);
-            Host.KeyUp(key);
-            Host.Step(2);
-        }
-
-        private static bool Drawn(string text) => Host.DrawnText.Any(t => t.Value.Contains(text));
-
         [Fact]
         public void StartAssemblesThePlayerShipCockpitAndHud()
         {
@@ -77,7 +61,8 @@ namespace Spacefight.Tests
         [Fact]
         public void MouseStickEngagesAtStartSteersRecentresAndReleases()
         {
-            var stick = StartBattle().GetComponent<MouseFlightStick>();
+            GameObject player = StartBattle();
+            var stick = player.GetComponent<MouseFlightStick>();
             Assert.True(stick.Engaged);
             Assert.Equal(CursorLockMode.Locked, Cursor.lockState);
 
@@ -87,6 +72,8 @@ namespace Spacefight.Tests
             Host.SetMouse(0f, 0f);
             Host.Step();
             Assert.InRange(stick.Deflection.x, 0.4f, 0.5f);
+            Host.RunSeconds(0.3f);
+            Assert.True(player.transform.forward.x > 0.05f);
             Tap(KeyCode.R);
             Assert.Equal(Vector2.zero, stick.Deflection);
 

@@ -1,4 +1,6 @@
 using System;
+using System.Linq;
+using UnityEngine;
 using Xunit;
 
 // Engine state is global: tests run one at a time.
@@ -9,8 +11,25 @@ namespace Spacefight.Tests
     /// <summary>Every test starts from an empty engine and leaves one behind.</summary>
     public abstract class GameTest : IDisposable
     {
-        protected GameTest() => UnityEngine.Host.Reset();
+        protected GameTest() => Host.Reset();
 
-        public void Dispose() => UnityEngine.Host.Reset();
+        public void Dispose() => Host.Reset();
+
+        /// <summary>The battle as the game's own start builds it, a few frames in; returns the player ship.</summary>
+        protected static GameObject StartBattle()
+        {
+            Host.Start(typeof(Game.BattleFlow).Assembly);
+            Host.Step(3);
+            return GameObject.FindGameObjectWithTag("Player");
+        }
+
+        protected static void Tap(KeyCode key)
+        {
+            Host.KeyDown(key);
+            Host.KeyUp(key);
+            Host.Step(2);
+        }
+
+        protected static bool Drawn(string text) => Host.DrawnText.Any(t => t.Value.Contains(text));
     }
 }

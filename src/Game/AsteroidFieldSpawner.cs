@@ -227,7 +227,9 @@ namespace Spacefight.Game
             go.transform.localScale = rock.BaseScale;
 
             // 碰撞体按石头视觉体积取最外面那个轴
-            sphere.radius = 0.5f * Mathf.Max(sx, Mathf.Max(sy, sz));
+            // A sphere collider's radius is already scaled by the largest axis of localScale, so
+            // the mesh's own 0.5 reaches the longest visual half-axis.
+            sphere.radius = 0.5f;
 
             // 位置由 PlaceRock 统一写 Transform，这里不要再设一遍
             if (withPhysics) AddPhysicsBody(go, rock);

@@ -7,6 +7,10 @@ namespace UnityEngine
 {
     public sealed class Camera : Behaviour
     {
+        private static readonly List<Camera> _cameras = new List<Camera>();
+
+        internal Camera() => _cameras.Add(this);
+
         internal float fieldOfView { get; set; } = 60f;
 
         /// <summary>The first enabled camera on an active object tagged "MainCamera".</summary>
@@ -15,9 +19,11 @@ namespace UnityEngine
         public static Camera[] allCameras => Enabled().ToArray();
         public static int allCamerasCount => Enabled().Count();
 
-        private static IEnumerable<Camera> Enabled() =>
-            Engine.Objects().Where(go => go.activeInHierarchy).Select(go => go.GetComponent<Camera>())
-                .Where(c => c != null && c.enabled);
+        private static IEnumerable<Camera> Enabled()
+        {
+            _cameras.RemoveAll(c => c.destroyed);
+            return _cameras.Where(c => c.isActiveAndEnabled);
+        }
 
         /// <summary>Pixels from the bottom-left corner; z is the depth in world units.</summary>
         public Vector3 WorldToScreenPoint(Vector3 position)

@@ -2,6 +2,7 @@ using Spacefight.AI;
 using Spacefight.Core;
 using Spacefight.DebugTools;
 using Spacefight.Effects;
+using Spacefight.Weapons;
 using UnityEngine;
 using Xunit;
 
@@ -56,6 +57,7 @@ namespace Spacefight.Tests
             Host.Step();
 
             Assert.Equal(1, deaths);
+            Assert.NotNull(Object.FindObjectOfType<ExplosionFader>());
             Assert.True(ship != null);
             Host.RunSeconds(0.5f);
             Assert.True(ship == null);

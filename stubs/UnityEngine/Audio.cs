@@ -10,8 +10,8 @@ namespace UnityEngine
 
         public int samples { get; private set; }
         internal int channels { get; private set; }
-        public int frequency { get; private set; }
-        public float length => frequency > 0 ? samples / (float)frequency : 0f;
+        internal int frequency { get; private set; }
+        internal float length => frequency > 0 ? samples / (float)frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip

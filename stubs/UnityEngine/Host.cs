@@ -1,6 +1,5 @@
 // Not Unity's API: the host side of this stand-in. It starts the game the way Unity does after a
 // scene loads, steps frames of game time, feeds keys and mouse, and reads back the drawn text.
-using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -11,13 +10,6 @@ namespace UnityEngine
     {
         /// <summary>Game time of one frame: the host runs at 60 frames a second.</summary>
         public const float FrameTime = 1f / 60f;
-
-        /// <summary>Every Debug line, as it is printed.</summary>
-        public static event Action<string> Logged
-        {
-            add => Debug.Logged += value;
-            remove => Debug.Logged -= value;
-        }
 
         /// <summary>
         /// Resets the engine, seeds Random, then calls the game's [RuntimeInitializeOnLoadMethod]

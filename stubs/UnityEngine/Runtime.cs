@@ -170,8 +170,6 @@ namespace UnityEngine
     /// <summary>Each line goes to standard output with the game time in front.</summary>
     public static class Debug
     {
-        internal static event Action<string> Logged;
-
         public static void Log(object message) => Write("", message);
         public static void Log(object message, Object context) => Write("", message);
         public static void LogWarning(object message) => Write("Warning: ", message);
@@ -181,7 +179,6 @@ namespace UnityEngine
         private static void Write(string kind, object message)
         {
             string line = string.Format(CultureInfo.InvariantCulture, "[{0,8:F2}] {1}{2}", Time.time, kind, message);
-            Logged?.Invoke(line);
             Console.WriteLine(line);
         }
     }

@@ -51,11 +51,7 @@ namespace UnityEngine
         public Vector3 up => rotation * Vector3.up;
         public Vector3 right => rotation * Vector3.right;
 
-        public Transform parent
-        {
-            get => parentInternal;
-            set => SetParent(value, true);
-        }
+        public Transform parent => parentInternal;
 
         public Transform root
         {
@@ -66,8 +62,6 @@ namespace UnityEngine
                 return t;
             }
         }
-
-        public void SetParent(Transform newParent) => SetParent(newParent, true);
 
         public void SetParent(Transform newParent, bool worldPositionStays)
         {

@@ -74,8 +74,7 @@ namespace UnityEngine
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
         {
             T copy = Instantiate(original);
-            GameObject go = copy as GameObject ?? (copy as Component)?.gameObject;
-            go?.transform.SetPositionAndRotation(position, rotation);
+            (copy as GameObject)?.transform.SetPositionAndRotation(position, rotation);
             return copy;
         }
 

@@ -128,14 +128,17 @@ namespace UnityEngine
         internal static void Deactivate(GameObject go)
         {
             foreach (Component c in go.components.ToArray())
-            {
-                if (!(c is MonoBehaviour mb) || mb.destroyed) continue;
-                foreach (Coroutine co in mb.coroutines) co.done = true;
-                mb.coroutines.Clear();
-                if (mb.awoken && mb.enabled) Call(mb.messages.OnDisable);
-            }
+                if (c is MonoBehaviour mb && !mb.destroyed) Disable(mb);
             foreach (Transform child in go.transform.children.ToArray())
                 if (child.gameObject.activeSelf) Deactivate(child.gameObject);
+        }
+
+        /// <summary>A script on an object that stops being active: its coroutines end, then OnDisable.</summary>
+        private static void Disable(MonoBehaviour mb)
+        {
+            foreach (Coroutine co in mb.coroutines) co.done = true;
+            mb.coroutines.Clear();
+            if (mb.awoken && mb.enabled) Call(mb.messages.OnDisable);
         }
 
         internal static void ScheduleDestroy(Object obj, float delay)
@@ -169,9 +172,8 @@ namespace UnityEngine
                 case Component c:
                     if (c is MonoBehaviour mb)
                     {
-                        foreach (Coroutine co in mb.coroutines) co.done = true;
-                        mb.coroutines.Clear();
-                        if (mb.awoken && mb.enabled && c.gameObject.activeInHierarchy) Call(mb.messages.OnDisable);
+                        // On an inactive object the coroutines already ended with its deactivation.
+                        if (c.gameObject.activeInHierarchy) Disable(mb);
                         if (mb.awoken) Call(mb.messages.OnDestroy);
                         _behaviours.Remove(mb);
                     }

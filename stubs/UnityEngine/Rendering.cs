@@ -98,11 +98,10 @@ namespace UnityEngine
         internal override Object Clone() => new Material(this);
     }
 
+    /// <summary>Per-renderer overrides; nothing is drawn, so nothing reads them back.</summary>
     public sealed class MaterialPropertyBlock
     {
-        internal readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
-
-        public void SetColor(int nameID, Color value) => colors[nameID] = value;
+        public void SetColor(int nameID, Color value) { }
     }
 
     public sealed class Mesh : Object
@@ -229,9 +228,7 @@ namespace UnityEngine
             set => sharedMaterial = value;
         }
 
-        internal MaterialPropertyBlock propertyBlock;
-
-        public void SetPropertyBlock(MaterialPropertyBlock properties) => propertyBlock = properties;
+        public void SetPropertyBlock(MaterialPropertyBlock properties) { }
     }
 
     public sealed class MeshRenderer : Renderer { }

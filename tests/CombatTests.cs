@@ -156,6 +156,23 @@ namespace Spacefight.Tests
         }
 
         [Fact]
+        public void AnEnemyTurnsAsideFromASmallRockDeadAhead()
+        {
+            Host.Start();
+            GameObject enemy = EnemyShipFactory.CreateShip("Enemy", Vector3.zero, Quaternion.identity);
+            GameObject rock = GameObject.CreatePrimitive(PrimitiveType.Sphere);
+            rock.layer = GameConstants.LayerAsteroid;
+            rock.transform.position = new Vector3(0f, 0f, 50f);
+            rock.transform.localScale = Vector3.one * 4f;
+            Host.Step(3);
+
+            // The four side probes all miss the rock, so they read the same clear distance.
+            var avoidance = enemy.GetComponent<FlightAvoidance>();
+            Assert.True(avoidance.IsAvoiding);
+            Assert.True(new Vector2(avoidance.AttitudeOffset.x, avoidance.AttitudeOffset.y).magnitude > 0.1f);
+        }
+
+        [Fact]
         public void RocksLeftBehindArePlacedAheadAndTheFieldKeepsItsSize()
         {
             GameObject player = StartBattle();
@@ -188,6 +205,21 @@ namespace Spacefight.Tests
             {
                 Vector3 scale = rock.transform.localScale;
                 Assert.Equal(0.5f * Mathf.Max(scale.x, Mathf.Max(scale.y, scale.z)), rock.bounds.extents.x, 3);
+            }
+        }
+
+        [Fact]
+        public void RockMeshFacesPointOutward()
+        {
+            StartBattle();
+            Mesh mesh = Object.FindObjectOfType<AsteroidFieldSpawner>().GetComponentInChildren<MeshFilter>().sharedMesh;
+            Vector3[] v = mesh.vertices;
+            int[] t = mesh.triangles;
+            for (int i = 0; i < t.Length; i += 3)
+            {
+                // Unity's front face is the one whose vertices run clockwise seen from outside.
+                Vector3 face = Vector3.Cross(v[t[i + 1]] - v[t[i]], v[t[i + 2]] - v[t[i]]);
+                Assert.True(face.sqrMagnitude < 1e-10f || Vector3.Dot(face, v[t[i]] + v[t[i + 1]] + v[t[i + 2]]) > 0f);
             }
         }
     }

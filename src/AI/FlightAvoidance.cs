@@ -298,11 +298,12 @@ namespace Spacefight.AI
             if (down > margin)  push -= transform.up * down;
 
             // When no side qualifies, steering is zero, but AvoidanceStrength is already set, so
-            // throttle is still cut.
-            if (push.sqrMagnitude < 1e-6f)
+            // throttle is still cut. When sides qualify but cancel out (a small rock dead ahead
+            // leaves all four equally clear), the ship turns to its own fallback side.
+            if (push.sqrMagnitude < 1e-6f && Mathf.Max(Mathf.Max(left, right), Mathf.Max(up, down)) <= margin)
                 return Vector3.zero;
 
-            return SteerCommand(push, Vector3.zero, sideProbeAngle,
+            return SteerCommand(push, _separationSide, sideProbeAngle,
                                 AvoidanceStrength * avoidanceGain);
         }
 
@@ -352,7 +353,7 @@ namespace Spacefight.AI
         /// <summary>
         /// 两种调用模式：
         ///   - 分离：worldPush 是「远离同伴」的方向，fallback 是随机的兜底侧向
-        ///   - 障碍：worldPush 是「往更空那侧偏」的方向，fallback = Vector3.zero
+        ///   - 障碍：worldPush 是「往更空那侧偏」的方向，两侧相互抵消时用同一个兜底侧向
         ///
         /// 做法：
         ///   1. 把 worldPush 转到机体坐标并去掉前后分量；太小时用 fallback（机体坐标）兜底；

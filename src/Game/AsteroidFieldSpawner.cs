@@ -519,15 +519,15 @@ namespace Spacefight.Game
                 {
                     // Each quad joins vertex a with b directly below it in the next ring; at the
                     // poles one triangle of each pair has zero area because that ring collapses to
-                    // a point.
+                    // a point. Both triangles wind clockwise seen from outside, so they face out.
                     int a = r * (segments + 1) + s;
                     int b = a + segments + 1;
                     indices[t++] = a;
-                    indices[t++] = b;
-                    indices[t++] = a + 1;
                     indices[t++] = a + 1;
                     indices[t++] = b;
+                    indices[t++] = a + 1;
                     indices[t++] = b + 1;
+                    indices[t++] = b;
                 }
             }
 

@@ -1,3 +1,4 @@
+using System.Linq;
 using Spacefight.Weapons;
 using UnityEngine;
 using Xunit;
@@ -23,6 +24,30 @@ namespace Spacefight.Tests
             Assert.Null(Object.FindObjectOfType<ExplosionShard>());
             Assert.Null(Object.FindObjectOfType<LineFader>());
             Assert.Null(Object.FindObjectOfType<Light>());
+        }
+
+        [Fact]
+        public void ThrusterPlumeUvsStepOnceAroundTheRingWithNoSeamQuad()
+        {
+            GameObject player = StartBattle();
+            Host.RunSeconds(0.5f);
+            MeshFilter[] cones = player.GetComponentsInChildren<MeshFilter>().Where(f => f.name.StartsWith("ThrusterCone_")).ToArray();
+            Assert.NotEmpty(cones);
+            foreach (MeshFilter cone in cones)
+            {
+                Mesh mesh = cone.sharedMesh;
+                Vector2[] uv = mesh.uv;
+                Vector3[] v = mesh.vertices;
+                int[] t = mesh.triangles;
+                for (int i = 0; i < t.Length; i += 3)
+                {
+                    float[] u = { uv[t[i]].x, uv[t[i + 1]].x, uv[t[i + 2]].x };
+                    Assert.True(u.Max() - u.Min() <= 1f / 16f + 1e-4f);
+                }
+                // The turbulence rebuild moves the seam's two copies of a ring vertex together.
+                for (int ring = 0; ring < v.Length / 17; ring++)
+                    Assert.True(Vector3.Distance(v[ring * 17], v[ring * 17 + 16]) < 1e-4f);
+            }
         }
     }
 }

@@ -24,8 +24,8 @@ namespace Spacefight.Effects
         public const int PlumeHeight = 256;
         public const int GlowSize = 128;
         /// <summary>
-        /// Each ring has 16 vertices, 22.5 degrees apart. The ring is closed by index wrap, so no
-        /// seam vertex is duplicated.
+        /// Each ring has 16 segments, 22.5 degrees apart. The seam vertex is duplicated (u = 1), so
+        /// the last quad of a ring does not run its UVs back across the whole mask.
         /// </summary>
         public const int RadialSegments = 16;
 
@@ -285,7 +285,7 @@ namespace Spacefight.Effects
             // RingT and RingR must have the same length, with at least 2 rings.
             int rings = RingT.Length;
             int segments = RadialSegments;
-            var vertices = new Vector3[rings * segments];
+            var vertices = new Vector3[rings * (segments + 1)];
             var uvs = new Vector2[vertices.Length];
             var colors = new Color[vertices.Length];
 
@@ -294,18 +294,18 @@ namespace Spacefight.Effects
                 float radius = RingR[ring];
                 // Plume axis is -Z.
                 float z = -RingT[ring];
-                for (int s = 0; s < segments; s++)
+                for (int s = 0; s <= segments; s++)
                 {
                     float angle = (s / (float)segments) * Mathf.PI * 2f;
-                    int i = ring * segments + s;
+                    int i = ring * (segments + 1) + s;
                     vertices[i] = new Vector3(Mathf.Cos(angle) * radius, Mathf.Sin(angle) * radius, z);
-                    // x = angle, tiles with Repeat; y = the ring's t (axis 0..1).
+                    // x = angle, 0..1 around the ring; y = the ring's t (axis 0..1).
                     uvs[i] = new Vector2(s / (float)segments, RingT[ring]);
                     colors[i] = Color.white;
                 }
             }
 
-            // With 6 rings this is 5 bands of 16 quads, 6 indices each: 480 indices over 96
+            // With 6 rings this is 5 bands of 16 quads, 6 indices each: 480 indices over 102
             // vertices.
             var indexCount = (rings - 1) * segments * 6;
             var triangles = new int[indexCount];
@@ -313,11 +313,11 @@ namespace Spacefight.Effects
             {
                 for (int s = 0; s < segments; s++)
                 {
-                    int next = (s + 1) % segments;
-                    int a = ring * segments + s;
-                    int b = ring * segments + next;
-                    int c = (ring + 1) * segments + s;
-                    int d = (ring + 1) * segments + next;
+                    int next = s + 1;
+                    int a = ring * (segments + 1) + s;
+                    int b = ring * (segments + 1) + next;
+                    int c = (ring + 1) * (segments + 1) + s;
+                    int d = (ring + 1) * (segments + 1) + next;
                     int o = (ring * segments + s) * 6;
                     // Both triangles of a quad share one winding, so the whole surface faces the
                     // same way.

@@ -59,6 +59,22 @@ namespace Spacefight.Tests
         }
 
         [Fact]
+        public void CockpitSetUpInChaseViewAndANewTargetKeepHullAndCockpitInStep()
+        {
+            GameObject player = StartBattle();
+            var rig = Camera.main.GetComponent<ShipCameraRig>();
+            Tap(KeyCode.V);
+
+            rig.ConfigureCockpit(rig.transform.Find("Cockpit").gameObject, ShipCameraRig.DefaultCockpitEyeOffset);
+            Assert.NotNull(CockpitInterior.Current);
+            Assert.False(player.GetComponentInChildren<MeshRenderer>().enabled);
+
+            // Following another ship gives the player's hull back.
+            rig.SetTarget(new GameObject("Other").transform);
+            Assert.True(player.GetComponentsInChildren<MeshRenderer>().All(r => r.enabled));
+        }
+
+        [Fact]
         public void MouseStickEngagesAtStartSteersRecentresAndReleases()
         {
             GameObject player = StartBattle();

@@ -152,6 +152,8 @@ namespace Spacefight.Ship
         /// </summary>
         public void SetTarget(Transform newTarget)
         {
+            // The previous target gets its hull back before it is let go.
+            SetShipVisible(true);
             target = newTarget;
             _ship = target != null ? target.GetComponent<ShipController>() : null;
             // The renderer cache belongs to the previous target. Clearing it makes SetShipVisible
@@ -168,12 +170,13 @@ namespace Spacefight.Ship
         /// </summary>
         public void ConfigureCockpit(GameObject root, Vector3 eyeOffset)
         {
-            // Only stores values. Nothing is toggled or snapped until the next ApplyView, from
-            // Start or SetView.
+            // Switches to cockpit view through ApplyView, so the cockpit object, the hull and the
+            // pose change together even when this is called after Start.
             cockpitRoot = root;
             cockpitLocalOffset = eyeOffset;
             viewMode = CameraView.Cockpit;
             hideShipBody = true;
+            ApplyView();
         }
 
         /// <summary>运行时可调：指向朝向平滑倍率（1–40）。</summary>

@@ -305,8 +305,10 @@ namespace Spacefight.UI
         private static bool InsideChamfer(float x, float y, float size, float chamfer)
         {
             // Each test cuts one 45° corner by measuring x + y from that corner. The shape is
-            // symmetric, so the texture's y-up orientation does not matter.
-            return x + y >= chamfer
+            // symmetric, so the texture's y-up orientation does not matter. Points outside the
+            // size × size square are never inside.
+            return x >= 0f && y >= 0f && x <= size && y <= size
+                && x + y >= chamfer
                 && size - x + y >= chamfer
                 && x + (size - y) >= chamfer
                 && size - x + (size - y) >= chamfer;

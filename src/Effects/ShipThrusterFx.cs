@@ -342,9 +342,9 @@ namespace Spacefight.Effects
         private void RebuildCone(Cone cone, float length, float radius)
         {
             Vector3[] source = cone.Base;
-            // Assumes the template stores RingT.Length rings of 17 vertices each (16 segments and
-            // the duplicated seam), ring-major, with the tail along -Z.
-            const int segments = 17;
+            // Assumes the template stores RingT.Length rings of RadialSegments + 1 vertices each
+            // (the seam is duplicated), ring-major, with the tail along -Z.
+            const int segments = FlameAssets.RadialSegments + 1;
             int rings = FlameAssets.RingT.Length;
             // One buffer is shared by every cone. All cones copy the same template, so it is
             // allocated once.

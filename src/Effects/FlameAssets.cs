@@ -232,8 +232,8 @@ namespace Spacefight.Effects
         {
             // At v = 0 the value is 0.86. It reaches 1 from v = 0.10 to v = 0.20, then fades to 0
             // at v = 1.
-            var taper = 1f - Mathf.SmoothStep(0.20f, 1f, v);
-            var emergence = Mathf.SmoothStep(0f, 0.10f, v);
+            var taper = 1f - Mathf.SmoothStep(0f, 1f, (v - 0.20f) / 0.80f);
+            var emergence = Mathf.SmoothStep(0f, 1f, v / 0.10f);
             return Mathf.Clamp01(taper * (0.86f + 0.14f * emergence));
         }
 

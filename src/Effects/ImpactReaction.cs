@@ -117,7 +117,8 @@ namespace Spacefight.Effects
             float range = Mathf.Max(1f, severeDamage - minDamage);
             float severity = Mathf.Clamp01((damage - minDamage) / range);
 
-            HullBreach breach = HullBreach.Spawn(transform, point, normal, severity, fireDuration, fireDamagePerSecond);
+            // The contact normal points from the other body into this hull; Spawn wants it facing out.
+            HullBreach breach = HullBreach.Spawn(transform, point, -normal, severity, fireDuration, fireDamagePerSecond);
             if (breach == null) return;   // 没有透明材质时不计数
 
             // Counts breaches spawned; it is never lowered when they close.

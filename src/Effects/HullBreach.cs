@@ -30,7 +30,7 @@ namespace Spacefight.Effects
 
         /// <summary>
         /// Live breaches on all ships. Build raises it, and Close or OnDestroy lowers it exactly
-        /// once per breach; ImpactReaction caps spawning against it.
+        /// once per breach.
         /// </summary>
         public static int ActiveCount { get; private set; }
 

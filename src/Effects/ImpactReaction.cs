@@ -106,8 +106,8 @@ namespace Spacefight.Effects
 
             float now = Time.time;
             if (now < _nextBreachTime) return;
-            // 上限按 HullBreach.ActiveCount 数，即场上所有破口一起算
-            if (HullBreach.ActiveCount >= Mathf.Max(1, maxActiveBreaches)) return;
+            // 上限只数本物体身上还开着的破口
+            if (GetComponentsInChildren<HullBreach>().Length >= Mathf.Max(1, maxActiveBreaches)) return;
             // The cooldown starts only after the cap check passes, so a rejected impact does not
             // delay the next breach.
             _nextBreachTime = now + Mathf.Max(0f, minInterval);

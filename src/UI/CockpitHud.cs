@@ -118,12 +118,11 @@ namespace Spacefight.UI
             HudGfx.EnsureInitialized();
             EnsureStyles();
 
-            int oldDepth = GUI.depth;
             // In IMGUI a higher depth draws further back, so other OnGUI scripts at the default
-            // depth 0 draw on top of this HUD.
+            // depth 0 draw on top of this HUD. The depth a script leaves set is the one it is
+            // sorted by, so it is not put back.
             GUI.depth = 10;
             DrawAll();
-            GUI.depth = oldDepth;
         }
 
         private void Resolve()

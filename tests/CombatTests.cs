@@ -31,9 +31,6 @@ namespace Spacefight.Tests
             return first;
         }
 
-        private static float Lost(GameObject ship) =>
-            ship.GetComponent<Shield>().Max - ship.GetComponent<Shield>().Current + ship.GetComponent<Health>().Max - ship.GetComponent<Health>().Current;
-
         [Fact]
         public void ThrottleBrakeTurnAndRollLevelling()
         {

@@ -30,6 +30,10 @@ namespace Spacefight.Tests
             Host.Step(2);
         }
 
+        /// <summary>Shield and hull the ship has lost.</summary>
+        protected static float Lost(GameObject ship) =>
+            ship.GetComponent<Core.Shield>().Max - ship.GetComponent<Core.Shield>().Current + ship.GetComponent<Core.Health>().Max - ship.GetComponent<Core.Health>().Current;
+
         protected static bool Drawn(string text) => Host.DrawnText.Any(t => t.Value.Contains(text));
     }
 }

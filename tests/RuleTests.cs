@@ -17,10 +17,6 @@ namespace Spacefight.Tests
             return ship;
         }
 
-        /// <summary>Shield and hull lost, out of the 30 + 70 a ship starts with.</summary>
-        private static float Lost(GameObject ship) =>
-            100f - ship.GetComponent<Shield>().Current - ship.GetComponent<Health>().Current;
-
         private static GameObject Wall(Vector3 position, Vector3 size)
         {
             var wall = new GameObject("Wall");

@@ -28,7 +28,7 @@ namespace Spacefight.AI
         /// <summary>
         /// The root and every hull part share this layer.
         /// </summary>
-        private const int EnemyLayer = 9;
+        private const int EnemyLayer = GameConstants.LayerEnemy;
         /// <summary>
         /// Every layer except the enemy layer. It is used both for cannon hits and for which layers
         /// collisions damage.
@@ -183,7 +183,7 @@ namespace Spacefight.AI
             // 非均匀 localScale 会把倒角的边也拉偏。
             // 用按尺寸生成的共享网格，scale 保持 (1,1,1)。
             MeshFilter filter = partObject.GetComponent<MeshFilter>();
-            Mesh sharedMesh = Core.BeveledBoxMesh.GetShared(part.Size, -1f, 1f, part.NormalizedUv, part.Taper);
+            Mesh sharedMesh = Core.BeveledBoxMesh.GetShared(part.Size, Core.BeveledBoxMesh.AutoBevel, Core.BeveledBoxMesh.DefaultUvScale, part.NormalizedUv, part.Taper);
             if (filter != null && sharedMesh != null)
             {
                 filter.sharedMesh = sharedMesh;

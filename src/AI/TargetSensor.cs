@@ -15,7 +15,7 @@ namespace Spacefight.AI
     {
         [Header("扫描")]
         [Tooltip("要找哪一层。敌机默认找 Ship 层（玩家所在的层）")]
-        [SerializeField] private LayerMask targetMask = 1 << 8;    // GameConstants.LayerShip
+        [SerializeField] private LayerMask targetMask = 1 << GameConstants.LayerShip;
 
         [Tooltip("扫描半径（米）")]
         [SerializeField] private float scanRange = 1600f;

@@ -6,10 +6,6 @@ namespace Spacefight.Core
     public static class GameConstants
     {
         public const int LayerDefault    = 0;
-        /// <summary>
-        /// Default masks in FlightAvoidance and TargetSensor hard-code layers 8, 9, 10 and 13, so
-        /// changing these numbers means updating those defaults too.
-        /// </summary>
         public const int LayerShip       = 8;
         public const int LayerEnemy      = 9;
         public const int LayerAsteroid   = 10;

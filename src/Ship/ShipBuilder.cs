@@ -58,7 +58,7 @@ namespace Spacefight.Ship
             partObject.transform.SetParent(parent, false);
             partObject.transform.localPosition = part.Position;
             partObject.transform.localRotation = Quaternion.Euler(part.Euler);
-            partObject.AddComponent<MeshFilter>().sharedMesh = BeveledBoxMesh.GetShared(part.Size, -1f, 1f, part.NormalizedUv, part.Taper);
+            partObject.AddComponent<MeshFilter>().sharedMesh = BeveledBoxMesh.GetShared(part.Size, BeveledBoxMesh.AutoBevel, BeveledBoxMesh.DefaultUvScale, part.NormalizedUv, part.Taper);
             partObject.AddComponent<MeshRenderer>().sharedMaterial = HullMaterial;
         }
 

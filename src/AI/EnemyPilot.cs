@@ -332,7 +332,7 @@ namespace Spacefight.AI
         private void UpdateTimers(float deltaTime)
         {
             // 威胁：对方机头是否指向本机
-            bool attacked = false;
+            bool threatened = false;
             Transform target = _sensor.Target;
             if (target != null && _sensor.Distance <= threatRange)
             {
@@ -340,11 +340,11 @@ namespace Spacefight.AI
                 // The threat test measures the angle between the target's nose and the line from
                 // the target to this ship.
                 if (toMe.sqrMagnitude > 0.0001f && Vector3.Angle(target.forward, toMe) <= threatAngle)
-                    attacked = true;
+                    threatened = true;
             }
             // Threat drains three times faster than it builds. A full 0.35 s of threat clears in
             // about 0.12 s.
-            _threatTimer = attacked ? _threatTimer + deltaTime : Mathf.Max(0f, _threatTimer - deltaTime * 3f);
+            _threatTimer = threatened ? _threatTimer + deltaTime : Mathf.Max(0f, _threatTimer - deltaTime * 3f);
 
             // 受击：扣血即触发规避。炮弹不在场景里「飞」（命中判定是射线），
             // 所以用「扣血」而不是「看到一颗朝本机飞来的弹头」来判 —— 而且这本来就是更准确的信号。
@@ -504,12 +504,12 @@ namespace Spacefight.AI
             }
 
             // 侧向摆动：脱离状态摆幅拉大，持续摆动。
-            float strafeX = State == EnemyState.BreakOff
+            float strafeAmplitude = State == EnemyState.BreakOff
                 ? Mathf.Min(1f, strafeAmount * 1.6f)
                 : strafeAmount;
             // 0.22 Hz gives a weave period of about 4.5 s. The phase offset desynchronises ships.
             float weave = Mathf.Sin((Time.time + _phaseOffset) * weaveFrequency * Mathf.PI * 2f);
-            float strafe = weave * strafeX;
+            float strafe = weave * strafeAmplitude;
 
             if (_avoidance != null)
                 throttleZ += _avoidance.ThrottleBias;
@@ -564,15 +564,15 @@ namespace Spacefight.AI
             if (_avoidance != null)
                 pitchYawGoal += _avoidance.AttitudeOffset;
 
-            float pitch = Mathf.Clamp(pitchYawGoal.y, -1f, 1f);
+            float yaw = Mathf.Clamp(pitchYawGoal.y, -1f, 1f);
             // Bank is derived from the clamped y command. The evade roll is added before the final
             // clamp to -1..1.
-            float bank = -pitch * bankGain;
+            float bank = -yaw * bankGain;
             if (_evadeTimer > 0f)
                 bank += _evadeRoll;
 
             // The x command is passed through unclamped.
-            return new Vector3(pitchYawGoal.x, pitch, Mathf.Clamp(bank, -1f, 1f));
+            return new Vector3(pitchYawGoal.x, yaw, Mathf.Clamp(bank, -1f, 1f));
         }
 
         private void TryFire()
@@ -627,9 +627,8 @@ namespace Spacefight.AI
                 return true;
 
             // 命中的就是目标自身（可能由若干碰撞体组成）也算可见
-            Transform target = _sensor.Target;
             // Comparing roots lets a hit on any collider of the target count as clear sight.
-            return hit.collider.transform.root == target.root;
+            return hit.collider.transform.root == _sensor.Target.root;
         }
 
         private void UpdateBurst(float deltaTime)

@@ -188,9 +188,9 @@ namespace Spacefight.AI
             AliveCount++;
             // HandleEnemyDied removes this subscription itself, so each ship can decrement
             // AliveCount at most once.
-            var dh = enemy.GetComponent<DeathHandler>();
-            if (dh != null)
-                dh.Died += HandleEnemyDied;
+            var deathHandler = enemy.GetComponent<DeathHandler>();
+            if (deathHandler != null)
+                deathHandler.Died += HandleEnemyDied;
 
             EnemySpawned?.Invoke(enemy);
 

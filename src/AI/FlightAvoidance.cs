@@ -19,7 +19,7 @@ namespace Spacefight.AI
         [Header("同伴分离")]
         [Tooltip("要和谁保持距离。默认只有 Enemy 层 —— " +
                  "敌机之间互相让开，绝不会把玩家当成同伴挤开")]
-        [SerializeField] private LayerMask companionMask = 1 << 9;   // GameConstants.LayerEnemy
+        [SerializeField] private LayerMask companionMask = 1 << Core.GameConstants.LayerEnemy;
 
         [Tooltip("两机距离小于该值就开始分离（米）。要明显大于飞船外接半径（约 2.5 米），否则转向来不及，看起来像在抖")]
         [SerializeField] private float separationRadius = 26f;
@@ -39,7 +39,7 @@ namespace Spacefight.AI
         [Header("障碍规避")]
         [Tooltip("把谁当障碍。默认小行星 + 布景，**不含 Enemy 层** ——\n" +
                  "这一条同时解决了「球体探针一出生就套住自己的碰撞体」，不需要任何过滤代码")]
-        [SerializeField] private LayerMask obstacleMask = (1 << 10) | (1 << 13);    // Asteroid | Scenery
+        [SerializeField] private LayerMask obstacleMask = (1 << Core.GameConstants.LayerAsteroid) | (1 << Core.GameConstants.LayerScenery);
 
         [Tooltip("中心探针的最远距离（米）")]
         [SerializeField] private float probeDistance = 110f;
@@ -84,7 +84,7 @@ namespace Spacefight.AI
         private readonly List<Transform> _companions = new List<Transform>(CompanionBufferSize);
 
         private float _nextCompanionScan;
-        private float _forwardObstacle;
+        private float _forwardObstacleDistance;
         private Vector3 _separationSide;
 
         /// <summary>要叠加的姿态指令偏置，每个分量在 -1..1。每个物理帧更新。</summary>
@@ -96,7 +96,7 @@ namespace Spacefight.AI
         // ---------------------------- 调试读数 ----------------------------
 
         /// <summary>前方最近障碍的距离。= probeDistance 表示前方清空。</summary>
-        public float ForwardObstacleDistance => _forwardObstacle;
+        public float ForwardObstacleDistance => _forwardObstacleDistance;
 
         /// <summary>规避强度 0..1，1 表示障碍贴脸。</summary>
         public float AvoidanceStrength { get; private set; }
@@ -131,7 +131,7 @@ namespace Spacefight.AI
             _separationSide = (side + Vector3.up * Random.Range(-0.6f, 0.6f)).normalized;
 
             // Starting at probeDistance makes the first reading "clear" before any probe has run.
-            _forwardObstacle = probeDistance;
+            _forwardObstacleDistance = probeDistance;
             NearestCompanionDistance = float.MaxValue;
         }
 
@@ -260,11 +260,11 @@ namespace Spacefight.AI
             float centerHit = Probe(Vector3.forward);
             // The probe distance is measured from the offset start, so adding the offset converts
             // it to distance from the ship. A hit 50 m out reads 51.8 m.
-            _forwardObstacle = probeStartOffset + centerHit;
+            _forwardObstacleDistance = probeStartOffset + centerHit;
 
             // With defaults, engageDistance of 90 is under probeDistance of 110. The four side
             // probes are cast only once something is inside 90 m.
-            if (_forwardObstacle >= engageDistance)
+            if (_forwardObstacleDistance >= engageDistance)
                 return Vector3.zero;
 
             // 侧向探针
@@ -279,7 +279,7 @@ namespace Spacefight.AI
             float down  = Probe(downDir);
 
             // 越接近障碍规避越强
-            AvoidanceStrength = Mathf.Clamp01(1f - _forwardObstacle / engageDistance);
+            AvoidanceStrength = Mathf.Clamp01(1f - _forwardObstacleDistance / engageDistance);
 
             // 探针起点已经贴着障碍（命中距离 0）：按最强规避处理
             if (centerHit < 0.001f) AvoidanceStrength = 1f;
@@ -327,13 +327,13 @@ namespace Spacefight.AI
             // A sphere cast does not report colliders it already overlaps at its origin, hence the
             // forward start. Results are unordered and capped at 8, so the nearest hit is found by
             // scanning.
-            int hits = Physics.SphereCastNonAlloc(
+            int hitCount = Physics.SphereCastNonAlloc(
                 origin, probeRadius, worldDir, _probeHits, maxDist,
                 obstacleMask, QueryTriggerInteraction.Ignore);
 
             float nearest = maxDist;
 
-            for (int i = 0; i < hits; i++)
+            for (int i = 0; i < hitCount; i++)
             {
                 var hit = _probeHits[i];
                 if (hit.collider == null) continue;
@@ -398,7 +398,7 @@ namespace Spacefight.AI
         {
             if (!drawProbes) return;
 
-            Gizmos.color = _forwardObstacle < engageDistance
+            Gizmos.color = _forwardObstacleDistance < engageDistance
                 ? new Color(1f, 0.35f, 0.25f, 0.9f)
                 : new Color(0.3f, 0.8f, 1f, 0.35f);
 

@@ -12,7 +12,7 @@ namespace Spacefight.Controls
     /// 用位移累积成舵量，手一停、有一个衰减停转的安全阀。
     ///
     /// 这是独立脚本、不挂进 Player prefab：鼠标飞行是一个可开关的「操作方式」，挂在
-    /// PlayerInput 上就退不掉了（见 COMBAT_FOUR_PASS_EXECUTION_PLAN.md §3.3）。要试它：
+    /// PlayerInput 上就退不掉了。要试它：
     /// 切换键（默认 Tab）或 <see cref="ApplyRecommendedFeel"/> 后 <see cref="SetEngaged"/>(true)。
     /// PlayerInput 通过 <see cref="EngageKey"/> 拿到同一个切换键，确保「开=读鼠标、关=读键盘」
     /// 只有一份真相。
@@ -118,7 +118,7 @@ namespace Spacefight.Controls
 
         // ---------------------------------------------------------------
 
-        /// <summary>鼠标飞行的推荐手感（把文档里「待实现代码」里的魔法数变成可解释的默认值）。</summary>
+        /// <summary>鼠标飞行的推荐手感。</summary>
         public void ApplyRecommendedFeel()
         {
             engageKey = KeyCode.Tab;

@@ -131,12 +131,12 @@ namespace Spacefight.Core
                 // Each face is inset by the bevel along both in-plane axes, and the edge strips
                 // and corner triangles fill the band left around it. AddQuad fixes the winding
                 // from the normal, so the order of p0..p3 here need not match the side.
-                float uShrink = Get(half, uAxis) - bevel;
-                float vShrink = Get(half, vAxis) - bevel;
-                Vector3 p0 = faceCenter - u * uShrink - v * vShrink;
-                Vector3 p1 = faceCenter + u * uShrink - v * vShrink;
-                Vector3 p2 = faceCenter + u * uShrink + v * vShrink;
-                Vector3 p3 = faceCenter - u * uShrink + v * vShrink;
+                float uExtent = Get(half, uAxis) - bevel;
+                float vExtent = Get(half, vAxis) - bevel;
+                Vector3 p0 = faceCenter - u * uExtent - v * vExtent;
+                Vector3 p1 = faceCenter + u * uExtent - v * vExtent;
+                Vector3 p2 = faceCenter + u * uExtent + v * vExtent;
+                Vector3 p3 = faceCenter - u * uExtent + v * vExtent;
                 builder.AddQuad(p0, p1, p2, p3, normal, u, v);
             }
         }

@@ -191,15 +191,15 @@ namespace Spacefight.Core
 
             // The texture is read before the swap because the new shader may expose only one of
             // the two property names. It is written back to whichever names exist.
-            Texture tintedTexture = null;
-            if (material.HasProperty("_BaseMap")) tintedTexture = material.GetTexture("_BaseMap");
-            if (tintedTexture == null && material.HasProperty("_MainTex")) tintedTexture = material.GetTexture("_MainTex");
+            Texture mainTexture = null;
+            if (material.HasProperty("_BaseMap")) mainTexture = material.GetTexture("_BaseMap");
+            if (mainTexture == null && material.HasProperty("_MainTex")) mainTexture = material.GetTexture("_MainTex");
 
             material.shader = replacement;
-            if (tintedTexture != null)
+            if (mainTexture != null)
             {
-                if (material.HasProperty("_BaseMap")) material.SetTexture("_BaseMap", tintedTexture);
-                if (material.HasProperty("_MainTex")) material.SetTexture("_MainTex", tintedTexture);
+                if (material.HasProperty("_BaseMap")) material.SetTexture("_BaseMap", mainTexture);
+                if (material.HasProperty("_MainTex")) material.SetTexture("_MainTex", mainTexture);
             }
             // Only particle materials get transparent blending. Lit replacements keep the shader's
             // defaults.

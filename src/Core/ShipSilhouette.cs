@@ -14,10 +14,6 @@ namespace Spacefight.Core
     {
         // Uniform scale per ship: the enemy reuses the player's part helpers at k = EnemyScale.
         public const float PlayerScale = 1.00f;
-        /// <summary>
-        /// EnemyScale is also the rear taper frame of TailBlock for both ships, so changing it
-        /// reshapes the player's tail block as well as sizing the enemy.
-        /// </summary>
         public const float EnemyScale  = 0.94f;
 
         private const float NozzleLateral = 0.5f;
@@ -63,18 +59,18 @@ namespace Spacefight.Core
                 Part("Nose",        PartRole.Nose,    new Vector3(1.02f, 0.36f, 1.32f), new Vector3(0f,      -0.122f, 1.6228f), 3.5f, 0f, 0f,
                      Chisel(0.52f, -0.0874f)),
                 Part("NoseRidge",   PartRole.Hull,    new Vector3(0.30f, 0.09f, 1.24f), new Vector3(0f,      -0.0239f, 1.6285f), 11f, 0f, 0f,
-                     Way(0.45f)),
+                     Feather(0.45f)),
                 Part("NoseBelly",   PartRole.Hull,    new Vector3(0.76f, 0.09f, 1.20f), new Vector3(0f,      -0.3071f, 1.6118f), 3.5f, 0f, 0f,
-                     Way(0.60f)),
+                     Feather(0.60f)),
                 // Hull seamless into the long, taller dorsal body; the canopy reads as a
                 // glazing element raised in the open cockpit behind the nose.
                 Part("DeckFront",   PartRole.Hull,    new Vector3(0.90f, 0.13f, 0.72f), new Vector3(0f,      0.155f, 0.19f),   -2.5f, 0f, 0f,
-                     Way(0.88f)),
+                     Feather(0.88f)),
                 Part("Canopy",      PartRole.Canopy,  new Vector3(0.52f, 0.15f, 0.86f), new Vector3(0f,      0.106f, 0.836f),  18f, 0f, 0f),   // gunmetal bead
                 Part("DeckRear",    PartRole.Hull,    new Vector3(0.78f, 0.16f, 1.06f), new Vector3(0f,      0.225f, -0.67f),  0f, 0f, 0f,
-                     RearWay(0.84f)),
+                     RearFeather(0.84f)),
                 Part("Spine",       PartRole.Fin,     new Vector3(0.28f, 0.13f, 0.78f), new Vector3(0f,      0.345f, -1.00f),  0f, 0f, 0f,
-                     RearWay(0.60f)),
+                     RearFeather(0.60f)),
                 Mast("MastFore", 0.15f, 0.53f, -0.52f, 0.50f, -7f, 0.32f), // fore-high aerial dart
                 // A second sensor spar trailing back-high.
                 Mast("MastAft", -0.11f, 0.48f, -0.86f, 0.38f, 8f, 0.30f),
@@ -122,17 +118,17 @@ namespace Spacefight.Core
                 Part("Nose",        PartRole.Nose,    new Vector3(0.98f, 0.34f, 1.38f), new Vector3(0f,      -0.1318f,  1.6445f), 4.5f, 0f, 0f,
                      Chisel(0.44f, -0.0865f)),
                 Part("NoseRidge",   PartRole.Nose,    new Vector3(0.28f, 0.09f, 1.28f), new Vector3(0f,      -0.0478f,  1.6507f), 12f, 0f, 0f,
-                     Way(0.40f)),
+                     Feather(0.40f)),
                 Part("NoseBelly",   PartRole.Nose,    new Vector3(0.72f, 0.09f, 1.24f), new Vector3(0f,      -0.3019f,  1.6315f), 4.1f, 0f, 0f,
-                     Way(0.56f)),
+                     Feather(0.56f)),
                 Part("DeckFront",   PartRole.Hull,    new Vector3(0.84f, 0.13f, 0.80f), new Vector3(0f,      0.145f,   0.18f),   -2.0f, 0f, 0f,
-                     Way(0.86f)),
+                     Feather(0.86f)),
                 Part("Blade",       PartRole.Canopy,  new Vector3(0.46f, 0.14f, 0.82f), new Vector3(0f,      0.115f,   0.8413f), 20f, 0f, 0f,
-                     Way(0.55f)),
+                     Feather(0.55f)),
                 Part("DeckRear",    PartRole.Hull,    new Vector3(0.72f, 0.16f, 1.01f), new Vector3(0f,      0.21f,   -0.655f),  0f, 0f, 0f,
-                     RearWay(0.84f)),
+                     RearFeather(0.84f)),
                 Part("Spine",       PartRole.Fin,     new Vector3(0.26f, 0.13f, 0.72f), new Vector3(0f,      0.33f,   -0.98f),   0f, 0f, 0f,
-                     RearWay(0.58f)),
+                     RearFeather(0.58f)),
                 Part("DorsalFin",   PartRole.Fin,     new Vector3(0.08f, 0.46f, 0.66f), new Vector3(0f,      0.60f,   -0.94f),  -9f, 0f, 0f,
                      TaperUp(0.38f)),
                 Rail("L", -1f, EnemyScale),
@@ -161,9 +157,9 @@ namespace Spacefight.Core
 
         /// <summary>Feather-edge along Z: full REAR frame, FRONT scaled by frontScale.
         /// Additive `taper` channel — see Part()/BeveledBoxMesh.</summary>
-        private static BeveledBoxMesh.Taper Way(float frontScale)
+        private static BeveledBoxMesh.Taper Feather(float frontScale)
         {
-            // Frustum frames go rear (-Z) first, then front, which RearWay and the flaring Nozzle
+            // Frustum frames go rear (-Z) first, then front, which RearFeather and the flaring Nozzle
             // rely on. With a frontScale below 1 the front narrows, e.g. 0.45 leaves it at 45% of
             // the rear.
             return BeveledBoxMesh.Taper.Frustum(BeveledBoxMesh.TaperAxis.Z,
@@ -182,7 +178,7 @@ namespace Spacefight.Core
 
         /// <summary>Reversed feather along Z: REAR scaled by rearScale, full FRONT
         /// (k=1 restores the unpinched look).</summary>
-        private static BeveledBoxMesh.Taper RearWay(float rearScale)
+        private static BeveledBoxMesh.Taper RearFeather(float rearScale)
         {
             return BeveledBoxMesh.Taper.Frustum(BeveledBoxMesh.TaperAxis.Z,
                 new Vector2(rearScale, rearScale), new Vector2(1.0f, 1.0f));
@@ -270,7 +266,7 @@ namespace Spacefight.Core
                 new Vector3(0.10f, 0.22f, 1.20f) * k,
                 new Vector3(sign * 1.075f * k, 0.015f * k, -0.48f * k),
                 0f, 0f, 0f,
-                RearWay(0.86f));
+                RearFeather(0.86f));
         }
 
         /// <summary>Exhaust bezel half (k-scaled pose).</summary>
@@ -304,7 +300,7 @@ namespace Spacefight.Core
                 new Vector3(0f, -0.02f, -1.52f * k),
                 0f, 0f, 0f,
                 BeveledBoxMesh.Taper.Frustum(BeveledBoxMesh.TaperAxis.Z,
-                                             new Vector2(EnemyScale, EnemyScale), new Vector2(0.86f, 0.86f))
+                                             new Vector2(0.94f, 0.94f), new Vector2(0.86f, 0.86f))
                                     .Shifted(new Vector2(0f, 0.010f),
                                              Vector2.zero,
                                              new Vector2(0f, -0.012f)));
@@ -317,7 +313,7 @@ namespace Spacefight.Core
             // along Z. The exhaust ports use the same X and Y.
             return Part("Pod" + side, PartRole.Engine,
                 new Vector3(0.36f, 0.36f, 0.88f) * k,
-                new Vector3(sign * 0.5f * k, NozzleRise * k, -1.55f * k),
+                new Vector3(sign * NozzleLateral * k, NozzleRise * k, -1.55f * k),
                 0f, 0f, 0f,
                 BeveledBoxMesh.Taper.Frustum(BeveledBoxMesh.TaperAxis.Z,
                                              new Vector2(0.88f, 0.88f), new Vector2(1f, 1f)));
@@ -329,7 +325,7 @@ namespace Spacefight.Core
             // Rear frame 1.15 is wider than front 0.87, so the shell widens toward the exhaust.
             return Part("Nozzle" + side, PartRole.Engine,
                 NozzleSize * k,
-                new Vector3(sign * 0.5f * k, NozzleRise * k, NozzleZ * k),
+                new Vector3(sign * NozzleLateral * k, NozzleRise * k, NozzleZ * k),
                 0f, 0f, 0f,
                 BeveledBoxMesh.Taper.Frustum(BeveledBoxMesh.TaperAxis.Z,
                                              new Vector2(NozzleFlare, NozzleFlare), new Vector2(NozzleThroat, NozzleThroat)));
@@ -340,7 +336,7 @@ namespace Spacefight.Core
         {
             return Part("NozzleCore" + side, PartRole.Engine,
                 NozzleCoreSize * k,
-                new Vector3(sign * 0.5f * k, NozzleRise * k, NozzleCoreZ * k),
+                new Vector3(sign * NozzleLateral * k, NozzleRise * k, NozzleCoreZ * k),
                 0f, 0f, 0f,
                 BeveledBoxMesh.Taper.Frustum(BeveledBoxMesh.TaperAxis.Z,
                                              new Vector2(0.8f,  0.8f),  new Vector2(1f,  1f)));
@@ -360,7 +356,7 @@ namespace Spacefight.Core
         /// <summary>Exhaust ports just behind the nozzles, one per side.</summary>
         public static ExhaustPort[] PlayerExhaust()
         {
-            return ExhaustPorts(1f);
+            return ExhaustPorts(PlayerScale);
         }
 
         public static ExhaustPort[] EnemyExhaust()
@@ -384,8 +380,8 @@ namespace Spacefight.Core
             // nozzles. At EnemyScale z = -2.021 and radius ≈ 0.125.
             return new[]
             {
-                Port(-0.50f, NozzleRise, zRear, radius, 1.00f, k),
-                Port( 0.50f, NozzleRise, zRear, radius, 1.00f, k),
+                Port(-NozzleLateral, NozzleRise, zRear, radius, 1.00f, k),
+                Port( NozzleLateral, NozzleRise, zRear, radius, 1.00f, k),
             };
         }
 

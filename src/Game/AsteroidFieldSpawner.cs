@@ -92,7 +92,7 @@ namespace Spacefight.Game
         private int _recycleCursor;
         private int _fadingCount;
 
-        /// <summary>现存小行星数量 —— 恒等于 fieldSize，验收「数量不再增长」就看它。</summary>
+        /// <summary>现存小行星数量 —— 恒等于 fieldSize。</summary>
         public int RockCount => _rocks.Count;
 
         private void Awake()
@@ -197,7 +197,7 @@ namespace Spacefight.Game
         private Rock CreateRock(int index, bool withPhysics)
         {
             var go = new GameObject($"Asteroid_R{index + 1}");
-            go.layer = 10;
+            go.layer = GameConstants.LayerAsteroid;
             go.transform.SetParent(_fieldRoot, false);
             // 球体本身保持 0.5 半径，stretch 改成 size 后的非均匀大小才是石头的实际尺寸
             go.AddComponent<MeshFilter>().sharedMesh = _mesh;
@@ -376,8 +376,7 @@ namespace Spacefight.Game
             Vector3 worldDir = aimRot * localDir;
 
             float dist = Random.Range(floor, far);
-            Vector3 pos = center + worldDir * dist;
-            return pos;
+            return center + worldDir * dist;
         }
 
         /// <summary>
@@ -396,7 +395,7 @@ namespace Spacefight.Game
             Vector3 front = followTarget.forward;
             if (front.sqrMagnitude < 0.0001f) front = Vector3.forward;
 
-            float recycle2 = recycleDistance * recycleDistance;
+            float recycleDistanceSqr = recycleDistance * recycleDistance;
             // The budget counts rocks checked, not rocks moved; at 4 per frame, 90 rocks are
             // scanned every 23 frames, with the cursor carrying over between frames.
             int budget = Mathf.Clamp(recycleBudgetPerFrame, 1, _rocks.Count);
@@ -413,7 +412,7 @@ namespace Spacefight.Game
                 Vector3 offset = rock.Transform.position - center;
                 // A rock exactly at the threshold is kept; one exactly beside the player (dot of
                 // 0) counts as behind.
-                if (offset.sqrMagnitude <= recycle2) continue;
+                if (offset.sqrMagnitude <= recycleDistanceSqr) continue;
                 if (Vector3.Dot(offset, front) > 0f) continue; // 正前方的远处石头不回收
 
                 PlaceRock(rock, initial: false);

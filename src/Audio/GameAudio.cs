@@ -8,7 +8,7 @@ namespace Spacefight.Audio
     /// 为什么做成这层而不是让每个脚本自己 AddComponent&lt;AudioSource&gt;()：
     ///  1. 单例型战斗脚本（WeaponSystem、FleetController、HUD 组件…）没有合适的挂载点；
     ///     逐个脚本各养一路声源，场上几十个小怪就是几十路，且没有任何统一的静音 / 音量开关。
-    ///  2. 做素材替换（见 SFX_MANIFEST.md）时只动 SfxIds / GameAudioHost / SfxSynth，
+    ///  2. 做素材替换（见 SFX_MANIFEST.md）时只动 Sfx / GameAudioHost / SfxSynth，
     ///     上百处调用点纹丝不动。
     /// 这里只缓存宿主引用，其余状态都放在 GameAudioHost 这个 MonoBehaviour 里。
     /// </summary>

@@ -202,11 +202,11 @@ namespace Spacefight.Audio
                 AddDampedSine(b, arp[i], 0.34f, 0.46f, at);
                 AddDampedSine(b, arp[i] * 2f, 0.22f, 0.13f, at); // octave shimmer per note
             }
-            int at2 = Samples(0.34f);                            // triad enters just after the arpeggio
-            AddDampedSine(b, 261.63f, 0.85f, 0.26f, at2);        // C4
-            AddDampedSine(b, 329.63f, 0.85f, 0.22f, at2);        // E4
-            AddDampedSine(b, 392.00f, 0.85f, 0.20f, at2);        // G4
-            AddDampedSine(b, 523.25f, 0.85f, 0.16f, at2);        // C5 octave bell
+            int triadAt = Samples(0.34f);                            // triad enters just after the arpeggio
+            AddDampedSine(b, 261.63f, 0.85f, 0.26f, triadAt);        // C4
+            AddDampedSine(b, 329.63f, 0.85f, 0.22f, triadAt);        // E4
+            AddDampedSine(b, 392.00f, 0.85f, 0.20f, triadAt);        // G4
+            AddDampedSine(b, 523.25f, 0.85f, 0.16f, triadAt);        // C5 octave bell
             FadeTail(b, 0.30f);
             return Finish("Sfx_Victory", b);
         }
@@ -403,7 +403,7 @@ namespace Spacefight.Audio
                 return;
             }
             float phase = 0.0f;
-            float ph2 = 0.0f;
+            float amPhase = 0.0f;
             // Phase is advanced before use, so the first sample is the sine of one step, not
             // sin(0).
             for (int n = 0; n < buf.Length; n++)
@@ -416,14 +416,14 @@ namespace Spacefight.Audio
                 float mod = 1.0f;
                 if (amDepth > 0.0f && amRate > 0.0f)
                 {
-                    ph2 += 2.0f * Mathf.PI * amRate / SampleRate;
-                    if (ph2 > 2.0f * Mathf.PI)
+                    amPhase += 2.0f * Mathf.PI * amRate / SampleRate;
+                    if (amPhase > 2.0f * Mathf.PI)
                     {
-                        ph2 -= 2.0f * Mathf.PI;
+                        amPhase -= 2.0f * Mathf.PI;
                     }
                     // Gain swings between 1 - amDepth and 1 + amDepth, for example 0.84 to 1.16
                     // for the hull beat.
-                    mod = 1.0f + amDepth * Mathf.Sin(ph2);
+                    mod = 1.0f + amDepth * Mathf.Sin(amPhase);
                 }
                 buf[n] += Mathf.Sin(phase) * amp * mod;
             }

@@ -249,8 +249,8 @@ namespace Spacefight.Effects
                     // The +0.5 samples texel centers, so the mask is symmetric about the center. r
                     // = 1 at each edge midpoint, and the corners stay at 0.
                     float dx = (x + 0.5f - center) / center;
-                    float dz = (y + 0.5f - center) / center;
-                    float r = Mathf.Sqrt(dx * dx + dz * dz);
+                    float dy = (y + 0.5f - center) / center;
+                    float r = Mathf.Sqrt(dx * dx + dy * dy);
                     float alpha = 0f;
                     if (r < 1f)
                     {

@@ -37,14 +37,14 @@ namespace Spacefight.Effects
             if (_followCameraRoll)
             {
                 // This copies the camera's own roll, then adds the fixed roll.
-                base.transform.rotation = cam.rotation * Quaternion.Euler(0f, 0f, _roll);
+                transform.rotation = cam.rotation * Quaternion.Euler(0f, 0f, _roll);
             }
             else
             {
                 var forward = cam.forward;
                 // Vector3.up fixes the roll here, so any camera roll is ignored.
                 if (forward.sqrMagnitude < 0.0001f) return;
-                base.transform.rotation = Quaternion.LookRotation(forward, Vector3.up) * Quaternion.Euler(0f, 0f, _roll);
+                transform.rotation = Quaternion.LookRotation(forward, Vector3.up) * Quaternion.Euler(0f, 0f, _roll);
             }
         }
 

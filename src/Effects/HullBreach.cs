@@ -87,7 +87,7 @@ namespace Spacefight.Effects
         Transform[] _tongues;
         MeshRenderer[] _tongueRenderers;
         float[] _tongueBase;
-        float[] _tongueLick;
+        float[] _tongueSeed;
 
         Light _fireLight;
         float _lightBase;
@@ -202,8 +202,8 @@ namespace Spacefight.Effects
             {
                 // 环上大致均匀 + 各自错一点抖动，避免每次撞击都长得一样
                 float baseAngle = (Mathf.PI * 2f / count) * i + Random.Range(-0.28f, 0.28f);
-                float far = s * Random.Range(OpenTime, 0.50f);          // 第一个尖头相对破口中心的目标距离
-                float far2 = far + s * Random.Range(OpenTime, 0.55f);   // 后面那根再伸远一点，裂口就不是规则的菊花
+                float far = s * Random.Range(0.22f, 0.50f);          // 第一个尖头相对破口中心的目标距离
+                float far2 = far + s * Random.Range(0.22f, 0.55f);   // 后面那根再伸远一点，裂口就不是规则的菊花
 
                 Vector2 dir = new Vector2(Mathf.Cos(baseAngle), Mathf.Sin(baseAngle));
                 // 第二根不是平行线，绕 Z 轴错开一个角度，裂口才会"分叉"而不是两条长条纹
@@ -278,7 +278,7 @@ namespace Spacefight.Effects
                 float ang = Random.Range(0f, Mathf.PI * 2f);
                 float d = s * Random.Range(0.30f, 0.85f);
                 // 都顶着表面往外翘，不会塞进船里（全部在 z>0 一侧）
-                _shardTarget[i] = new Vector3(Mathf.Cos(ang) * d, Mathf.Sin(ang) * d, 0.05f + s * Random.Range(0.06f, OpenTime));
+                _shardTarget[i] = new Vector3(Mathf.Cos(ang) * d, Mathf.Sin(ang) * d, 0.05f + s * Random.Range(0.06f, 0.22f));
 
                 // Shards start at the center. UpdateShards moves them toward _shardTarget as the
                 // breach opens.
@@ -310,7 +310,7 @@ namespace Spacefight.Effects
             _tongues = new Transform[count];
             _tongueRenderers = new MeshRenderer[count];
             _tongueBase = new float[count];
-            _tongueLick = new float[count];
+            _tongueSeed = new float[count];
 
             Material coreMat = WeaponFx.AdditiveMaterial != null ? WeaponFx.AdditiveMaterial : WeaponFx.TransparentMaterial;
             Material tongueMat = FlameAssets.GlowMaterial;
@@ -381,7 +381,7 @@ namespace Spacefight.Effects
             // Tongues are 0.95 to 1.35 times their core's base size, e.g. 0.3 becomes 0.285 to
             // 0.405.
             _tongueBase[i] = _flameBase[i] * Random.Range(0.95f, 1.35f);
-            _tongueLick[i] = Random.Range(0f, 90f);
+            _tongueSeed[i] = Random.Range(0f, 90f);
         }
 
         void BuildLight(float s)
@@ -493,10 +493,10 @@ namespace Spacefight.Effects
                 if (_flames[i] == null) continue;
 
                 // 两层噪声：一层管大小，一层管颜色与透明度
-                float fast = Mathf.PerlinNoise(_flameSeed[i], now * 1.7f);
-                float slow = Mathf.PerlinNoise(_flameSeed[i] + 31.7f, now * 2.9f);
+                float sizeNoise = Mathf.PerlinNoise(_flameSeed[i], now * 1.7f);
+                float colorNoise = Mathf.PerlinNoise(_flameSeed[i] + 31.7f, now * 2.9f);
                 // Scale only shrinks to 55% during the fade; alpha is what reaches zero.
-                float size = _flameBase[i] * (0.7f + fast * 0.62f) * k * (0.55f + fade * 0.45f);
+                float size = _flameBase[i] * (0.7f + sizeNoise * 0.62f) * k * (0.55f + fade * 0.45f);
 
                 _flames[i].localScale = Vector3.one * size;
                 _flames[i].localPosition = _flameStart[i] + _flameDrift[i] * growK;
@@ -505,8 +505,8 @@ namespace Spacefight.Effects
 
                 if (_flameRenderers[i] == null) continue;
                 // 核心→尖端：噪声驱动颜色明暗，低温时主体不要只剩亮红边
-                Color col = Color.Lerp(_flameTip, _flameCore, 0.35f + slow * 0.65f);
-                col.a = (0.35f + slow * 0.45f) * fade * k;
+                Color col = Color.Lerp(_flameTip, _flameCore, 0.35f + colorNoise * 0.65f);
+                col.a = (0.35f + colorNoise * 0.45f) * fade * k;
                 _block.SetColor(ColorId, col);
                 _block.SetColor(BaseColorId, col);
                 // The block's values are taken at this call, so refilling it for the next renderer
@@ -515,14 +515,14 @@ namespace Spacefight.Effects
 
                 if (_tongues != null && _tongues[i] != null)
                 {
-                    float flick = Mathf.PerlinNoise(_tongueLick[i], now * 1.25f);
-                    float size2 = _tongueBase[i] * (0.85f + flick * 1.05f) * k * (0.55f + fade * 0.45f);
-                    _tongues[i].localScale = new Vector3(size2 * 0.62f, size2, 1f);
+                    float flick = Mathf.PerlinNoise(_tongueSeed[i], now * 1.25f);
+                    float tongueSize = _tongueBase[i] * (0.85f + flick * 1.05f) * k * (0.55f + fade * 0.45f);
+                    _tongues[i].localScale = new Vector3(tongueSize * 0.62f, tongueSize, 1f);
                     _tongues[i].localPosition = _flameStart[i] + _flameDrift[i] * growK * 1.2f;
                     if (_tongueRenderers[i] != null)
                     {
-                        Color tc = Color.Lerp(_flameCore, Color.white, 0.30f * Mathf.Max(0f, slow));
-                        tc.a = (0.26f + slow * 0.30f) * fade * k;
+                        Color tc = Color.Lerp(_flameCore, Color.white, 0.30f * Mathf.Max(0f, colorNoise));
+                        tc.a = (0.26f + colorNoise * 0.30f) * fade * k;
                         _block.SetColor(ColorId, tc);
                         _block.SetColor(BaseColorId, tc);
                         _tongueRenderers[i].SetPropertyBlock(_block);

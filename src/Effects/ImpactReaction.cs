@@ -49,7 +49,7 @@ namespace Spacefight.Effects
         [SerializeField]
         bool logBreach;
 
-        Core.CollisionDamage _damage;
+        Core.CollisionDamage _collisionDamage;
         Core.Health _health;
         float _nextBreachTime;
         float _nextLookup;
@@ -58,7 +58,7 @@ namespace Spacefight.Effects
 
         void Awake()
         {
-            _damage = GetComponent<Core.CollisionDamage>();
+            _collisionDamage = GetComponent<Core.CollisionDamage>();
             _health = GetComponent<Core.Health>();
         }
 
@@ -66,25 +66,25 @@ namespace Spacefight.Effects
         {
             // Subscribes only if CollisionDamage was found in Awake. A late find in ResolveLate
             // subscribes there, and OnDisable removes the handler either way.
-            if (_damage != null) _damage.Impacted += HandleImpact;
+            if (_collisionDamage != null) _collisionDamage.Impacted += HandleImpact;
         }
 
         void OnDisable()
         {
-            if (_damage != null) _damage.Impacted -= HandleImpact;
+            if (_collisionDamage != null) _collisionDamage.Impacted -= HandleImpact;
         }
 
         void ResolveLate()
         {
-            if (_damage != null && _health != null) return;
+            if (_collisionDamage != null && _health != null) return;
             // Throttled to one lookup per 0.5 s of real time.
             if (Time.unscaledTime < _nextLookup) return;
             _nextLookup = Time.unscaledTime + 0.5f;
 
-            if (_damage == null)
+            if (_collisionDamage == null)
             {
-                _damage = GetComponent<Core.CollisionDamage>();
-                if (_damage != null) _damage.Impacted += HandleImpact;
+                _collisionDamage = GetComponent<Core.CollisionDamage>();
+                if (_collisionDamage != null) _collisionDamage.Impacted += HandleImpact;
             }
             if (_health == null) _health = GetComponent<Core.Health>();
         }

@@ -265,45 +265,45 @@ namespace Spacefight.Effects
             // Example at ratio 0.5 with defaults: length 1.925 m, radius scale 1.075, brightness
             // 0.67.
             float length = Mathf.Lerp(minLength, maxLength, ratio);
-            float radius = Mathf.Lerp(minRadiusScale, maxRadiusScale, ratio);
+            float radiusScale = Mathf.Lerp(minRadiusScale, maxRadiusScale, ratio);
             float bright = Mathf.Lerp(minBrightness, maxBrightness, ratio);
 
             if (_cones != null)
             {
                 for (int i = 0; i < _cones.Length; i++)
                 {
-                    Cone f = _cones[i];
-                    if (f.Transform == null) continue;
+                    Cone cone = _cones[i];
+                    if (cone.Transform == null) continue;
 
-                    float n = FlickerNoise(f.Phase, _time);
+                    float n = FlickerNoise(cone.Phase, _time);
                     // FlickerNoise lies in [-1, 1], so with flicker 0.11 the length varies by
                     // ±11%.
-                    float coneLength = length * f.LengthScale * (1f + flicker * n);
-                    float coneRadius = f.BaseRadius * radius;
+                    float coneLength = length * cone.LengthScale * (1f + flicker * n);
+                    float coneRadius = cone.BaseRadius * radiusScale;
                     // Size comes from rewritten vertices, not scale. This undoes the zero scale
                     // FadeOut may have left.
-                    f.Transform.localScale = Vector3.one;
-                    RebuildCone(f, Mathf.Max(0.01f, coneLength), coneRadius);
+                    cone.Transform.localScale = Vector3.one;
+                    RebuildCone(cone, Mathf.Max(0.01f, coneLength), coneRadius);
 
                     // With sway at 0 the last rotation is kept, not reset.
                     if (swayDegrees > 0f)
                     {
                         // The extra phase and slower rates keep pitch, yaw and length flicker from
                         // moving together.
-                        float pitch = FlickerNoise(f.Phase + 7.3f, _time * 0.62f);
-                        float yaw = FlickerNoise(f.Phase + 19.1f, _time * 0.47f);
-                        f.Transform.localRotation = Quaternion.Euler(pitch * swayDegrees, yaw * swayDegrees, 0f);
+                        float pitch = FlickerNoise(cone.Phase + 7.3f, _time * 0.62f);
+                        float yaw = FlickerNoise(cone.Phase + 19.1f, _time * 0.47f);
+                        cone.Transform.localRotation = Quaternion.Euler(pitch * swayDegrees, yaw * swayDegrees, 0f);
                     }
 
-                    Color c = f.Color;
+                    Color c = cone.Color;
                     // Alpha can exceed 1 (core 1.5 × brightness 1) and is passed to the shader
                     // unclamped.
-                    c.a = f.Alpha * bright;
-                    f.Block.SetColor(ColorId, c);
+                    c.a = cone.Alpha * bright;
+                    cone.Block.SetColor(ColorId, c);
                     // Both colour names are set so the value reaches whichever one the material's
                     // shader reads.
-                    f.Block.SetColor(BaseColorId, c);
-                    f.Renderer.SetPropertyBlock(f.Block);
+                    cone.Block.SetColor(BaseColorId, c);
+                    cone.Renderer.SetPropertyBlock(cone.Block);
                 }
             }
 
@@ -311,25 +311,25 @@ namespace Spacefight.Effects
             {
                 for (int i = 0; i < _cards.Length; i++)
                 {
-                    Card c = _cards[i];
-                    if (c.Transform == null) continue;
+                    Card card = _cards[i];
+                    if (card.Transform == null) continue;
 
                     // Cards grow from 0.85x size at idle to 1.15x at full speed.
-                    float size = c.Size * (0.85f + 0.3f * ratio);
+                    float size = card.Size * (0.85f + 0.3f * ratio);
 
                     // Only shock cards slide back with the flame length, e.g. length 3 and AlongK
                     // 0.31 puts one 0.93 m behind the port. The nozzle glow stays at its anchor.
-                    if (c.AlongK > 0f)
-                        c.Transform.localPosition = c.Anchor + Vector3.back * (length * c.AlongK);
+                    if (card.AlongK > 0f)
+                        card.Transform.localPosition = card.Anchor + Vector3.back * (length * card.AlongK);
 
-                    float n = FlickerNoise(c.Phase, _time);
-                    Color cc = c.Color;
+                    float n = FlickerNoise(card.Phase, _time);
+                    Color color = card.Color;
                     // Pulse sets the alpha swing: ±30% for the nozzle glow, ±55% for shock discs.
-                    cc.a = c.Alpha * bright * (1f + c.Pulse * n);
-                    c.Block.SetColor(ColorId, cc);
-                    c.Block.SetColor(BaseColorId, cc);
-                    c.Renderer.SetPropertyBlock(c.Block);
-                    c.Transform.localScale = new Vector3(size, size, 1f);
+                    color.a = card.Alpha * bright * (1f + card.Pulse * n);
+                    card.Block.SetColor(ColorId, color);
+                    card.Block.SetColor(BaseColorId, color);
+                    card.Renderer.SetPropertyBlock(card.Block);
+                    card.Transform.localScale = new Vector3(size, size, 1f);
                 }
             }
 
@@ -344,7 +344,7 @@ namespace Spacefight.Effects
             Vector3[] source = cone.Base;
             // Assumes the template stores RingT.Length rings of RadialSegments + 1 vertices each
             // (the seam is duplicated), ring-major, with the tail along -Z.
-            const int segments = FlameAssets.RadialSegments + 1;
+            const int ringVertices = FlameAssets.RadialSegments + 1;
             int rings = FlameAssets.RingT.Length;
             // One buffer is shared by every cone. All cones copy the same template, so it is
             // allocated once.
@@ -362,9 +362,9 @@ namespace Spacefight.Effects
                 float ny = FlickerNoise(cone.Phase + 41.3f + ring * 1.33f, _time * 0.73f);
                 float dx = nx * k;
                 float dy = ny * k;
-                for (int s = 0; s < segments; s++)
+                for (int s = 0; s < ringVertices; s++)
                 {
-                    int v = ring * segments + s;
+                    int v = ring * ringVertices + s;
                     Vector3 p = source[v];
                     _vertBuffer[v] = new Vector3(p.x * radius + dx, p.y * radius + dy, p.z * length);
                 }
@@ -446,12 +446,12 @@ namespace Spacefight.Effects
                 }
             }
             if (n == 0) return;
-            Vector3 unified = sum / n;
+            Vector3 portCenter = sum / n;
 
             GameObject go = new GameObject("ThrusterLight");
             go.layer = gameObject.layer;
             go.transform.SetParent(transform, false);
-            go.transform.localPosition = unified;
+            go.transform.localPosition = portCenter;
             _light = go.AddComponent<Light>();
             _light.type = LightType.Point;
             _light.color = color;
@@ -479,21 +479,21 @@ namespace Spacefight.Effects
             go.AddComponent<MeshFilter>().sharedMesh = mesh;
             MeshRenderer renderer = AddRenderer(go, mat);
 
-            Cone f = new Cone();
-            f.Transform = go.transform;
-            f.Renderer = renderer;
-            f.Block = new MaterialPropertyBlock();
-            f.Mesh = mesh;
+            Cone cone = new Cone();
+            cone.Transform = go.transform;
+            cone.Renderer = renderer;
+            cone.Block = new MaterialPropertyBlock();
+            cone.Mesh = mesh;
             // Untouched template vertices, so turbulence is recomputed from scratch each frame and
             // never accumulates.
-            f.Base = template.vertices;
-            f.Color = color;
-            f.BaseRadius = Mathf.Max(0.01f, port.Radius * radiusScale);
-            f.LengthScale = lengthScale;
-            f.Alpha = alpha;
-            f.Phase = index * PhaseStep;
-            f.Turbulence = turbulenceScale;
-            _cones[index] = f;
+            cone.Base = template.vertices;
+            cone.Color = color;
+            cone.BaseRadius = Mathf.Max(0.01f, port.Radius * radiusScale);
+            cone.LengthScale = lengthScale;
+            cone.Alpha = alpha;
+            cone.Phase = index * PhaseStep;
+            cone.Turbulence = turbulenceScale;
+            _cones[index] = cone;
         }
 
         private void AddCard(int index, int nameIndex, ShipSilhouette.ExhaustPort port, Mesh quad, Material mat,
@@ -509,19 +509,19 @@ namespace Spacefight.Effects
             MeshRenderer renderer = AddRenderer(go, mat);
             go.AddComponent<FlameBillboard>().Init(Random.Range(0f, 360f), true);
 
-            Card c = new Card();
-            c.Transform = go.transform;
-            c.Renderer = renderer;
-            c.Block = new MaterialPropertyBlock();
-            c.Color = color;
-            c.Size = Mathf.Max(0.01f, size);
-            c.Alpha = alpha;
+            Card card = new Card();
+            card.Transform = go.transform;
+            card.Renderer = renderer;
+            card.Block = new MaterialPropertyBlock();
+            card.Color = color;
+            card.Size = Mathf.Max(0.01f, size);
+            card.Alpha = alpha;
             // The +2.1 offsets each card from the cone at the same index.
-            c.Phase = index * PhaseStep + 2.1f;
-            c.Anchor = port.Position;
-            c.AlongK = alongK;
-            c.Pulse = pulse;
-            _cards[index] = c;
+            card.Phase = index * PhaseStep + 2.1f;
+            card.Anchor = port.Position;
+            card.AlongK = alongK;
+            card.Pulse = pulse;
+            _cards[index] = card;
         }
 
         private static MeshRenderer AddRenderer(GameObject go, Material mat)
@@ -539,7 +539,7 @@ namespace Spacefight.Effects
         {
             if (side == ThrusterSide.Player) return false;
             if (side == ThrusterSide.Enemy) return true;
-            return gameObject.layer == 9;
+            return gameObject.layer == GameConstants.LayerEnemy;
         }
 
         // 两个错相正弦叠加：不规则但有界

@@ -27,7 +27,7 @@ namespace Spacefight.Ship {
         /// Holds only glow faces. Lit body materials go in _facingMaterials, keyed per face and
         /// facing tier.
         /// </summary>
-        private readonly Dictionary<Face, Material> _materials = new Dictionary<Face, Material>();
+        private readonly Dictionary<Face, Material> _glowMaterials = new Dictionary<Face, Material>();
         private readonly Dictionary<int, Material> _facingMaterials = new Dictionary<int, Material>();
 
         private Transform _geometryRoot;
@@ -128,9 +128,9 @@ namespace Spacefight.Ship {
         /// objects are also not unloaded automatically, so they are destroyed here.
         /// </summary>
         private void OnDestroy() {
-            DestroyMaterials(_materials);
+            DestroyMaterials(_glowMaterials);
             DestroyMaterials(_facingMaterials);
-            _materials.Clear();
+            _glowMaterials.Clear();
             _facingMaterials.Clear();
             if (_boxMesh != null) {
                 Object.Destroy(_boxMesh);
@@ -221,10 +221,10 @@ namespace Spacefight.Ship {
             // faces must stay before GlowCyan.
             if (face >= Face.GlowCyan) {
                 Material glow;
-                if (_materials.TryGetValue(face, out glow) && glow != null) return glow;
+                if (_glowMaterials.TryGetValue(face, out glow) && glow != null) return glow;
                 glow = MakeGlowMaterial(face);
                 glow.hideFlags = HideFlags.HideAndDontSave;
-                _materials[face] = glow;
+                _glowMaterials[face] = glow;
                 return glow;
             }
 
@@ -283,8 +283,8 @@ namespace Spacefight.Ship {
 
             // Emission is brightened on up-facing parts and dimmed on down-facing parts: Plate's
             // glow blue 0.082 becomes about 0.144 Up and 0.037 Down.
-            float tier = facing == Facing.Up ? 1.75f : facing == Facing.Down ? 0.45f : 1f;
-            glow *= tier;
+            float glowScale = facing == Facing.Up ? 1.75f : facing == Facing.Down ? 0.45f : 1f;
+            glow *= glowScale;
             // This depends on the Facing order. Up (0) scales by 1.08, Side (1) by 0.95, and Down
             // (2) by 0.82.
             color *= Mathf.Lerp(0.82f, 1.08f, 1f - (int)facing * 0.5f);

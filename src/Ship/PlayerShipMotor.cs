@@ -23,10 +23,10 @@ namespace Spacefight.Ship {
 
         [Header("滚转自稳")]
         [Tooltip("机身横滚自动回正的强度。1 = 达到满舵角度就用满舵回正；0 = 关掉（回到纯 6DOF：滚过去就一直侧着飞）")]
-        [SerializeField, Range(0f, 1f)] private float rollLevelStrength = 0.6f;
+        [SerializeField, Range(0f, 1f)] private float rollLevelStrength = RollLevelStrengthDefault;
 
         [Tooltip("横滚到多少度就用满舵回正（度）。越小回得越急")]
-        [SerializeField, Range(10f, 90f)] private float rollLevelFullAngle = 45f;
+        [SerializeField, Range(10f, 90f)] private float rollLevelFullAngle = RollLevelFullAngleDefault;
 
         private ShipController _controller;
         private Controls.MouseFlightStick _stick;

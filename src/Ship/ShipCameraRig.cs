@@ -42,7 +42,7 @@ namespace Spacefight.Ship
 
         [Header("偏移 · 座舱")]
         [Tooltip("眼点相对飞船的局部位置。默认贴着机身顶部前段，正好落在座舱骨架里")]
-        [SerializeField] private Vector3 cockpitLocalOffset = new Vector3(0f, 0.30f, 0.85f);
+        [SerializeField] private Vector3 cockpitLocalOffset = DefaultCockpitEyeOffset;
         [Tooltip("座椅朝向的额外旋转（度），一般留 0。用来做「略微低头看仪表」这类微调")]
         [SerializeField] private Vector3 cockpitLocalEuler = Vector3.zero;
         [Tooltip("座舱模式下隐藏自机机体。**建议保持开启** —— 机头部件会挡住整个视野（见类注释）")]

@@ -230,8 +230,8 @@ namespace Spacefight.Weapons
             // The tangent turns the angle into a sideways offset at unit distance. Scaling a point
             // inside the unit sphere by it keeps the deviation at or below about spreadDegrees.
             // Example: 0.4 degrees gives an offset of about 0.007.
-            float spreadRadians = Mathf.Tan(spreadDegrees * Mathf.Deg2Rad);
-            Vector3 jitter = Random.insideUnitSphere * spreadRadians;
+            float spreadTangent = Mathf.Tan(spreadDegrees * Mathf.Deg2Rad);
+            Vector3 jitter = Random.insideUnitSphere * spreadTangent;
             return (forward + jitter).normalized;
         }
 

@@ -179,7 +179,7 @@ namespace Spacefight.Weapons
                 if (i > 0) go.transform.Rotate(Vector3.forward, Random.Range(-40f, 40f), Space.Self);
 
                 // The second ring starts and ends 1.35 times larger than the first.
-                float pow = i == 0 ? 1f : 1.35f;
+                float sizeScale = i == 0 ? 1f : 1.35f;
 
                 Color c = ringColor;
                 c.a = (i == 0) ? 0.75f : 0.5f;
@@ -187,8 +187,8 @@ namespace Spacefight.Weapons
 
                 ExplosionFader fader = go.AddComponent<ExplosionFader>();
                 fader.Init(c, cEnd,
-                    r * 0.22f * pow,
-                    r * Random.Range(2.3f, 2.9f) * pow,
+                    r * 0.22f * sizeScale,
+                    r * Random.Range(2.3f, 2.9f) * sizeScale,
                     d * Random.Range(0.5f, 0.62f));
                 fader.SetExpandPow(1.5f);
                 fader.SetAlphaPow(2.2f);                // 扩散到末段迅速消失

@@ -291,14 +291,14 @@ namespace Spacefight.Weapons
                     // radius 10 and a surface 4 away, the target takes 60% of splashDamage. A
                     // point inside the collider counts as distance 0 and takes full damage.
                     float dist = Vector3.Distance(point, c.ClosestPoint(point));
-                    float consider = Mathf.Clamp01(1.0f - dist / _spec.splashRadius);
-                    if (consider <= 0.0f)
+                    float falloff = Mathf.Clamp01(1.0f - dist / _spec.splashRadius);
+                    if (falloff <= 0.0f)
                     {
                         continue;
                     }
 
                     Vector3 dir = (c.bounds.center - point).normalized;
-                    damageable.TakeDamage(_spec.splashDamage * consider, point, dir);
+                    damageable.TakeDamage(_spec.splashDamage * falloff, point, dir);
                 }
             }
 

@@ -29,7 +29,7 @@ namespace Spacefight.Weapons
         [Header("导弹数值")]
         [SerializeField] private MissileSpec missileSpec = MissileSpec.Default;
         [Tooltip("导弹所属层。玩家用 PlayerShot(11)，敌人用 EnemyShot(12)")]
-        [SerializeField] private int missileLayer = 11;
+        [SerializeField] private int missileLayer = GameConstants.LayerPlayerShot;
 
         [Header("可选 Prefab")]
         [Tooltip("留空则运行时用内置胶囊网格拼一枚导弹（无需美术资源）")]
@@ -56,7 +56,7 @@ namespace Spacefight.Weapons
         [Range(5.0f, 180.0f)]
         [SerializeField] private float lockAngleDeg = 40.0f;
         [Tooltip("可被锁定的层。默认 Enemy(9)。玩家自己要打的目标都在这层")]
-        [SerializeField] private LayerMask targetMask = 1 << 9;
+        [SerializeField] private LayerMask targetMask = 1 << GameConstants.LayerEnemy;
         [Tooltip("复查间隔（秒）。已锁定时每隔这么久重新评估一次，以便更高优先级的敌人出现时能及时抢占；设大些可减少锁定抖动与扫描开销")]
         [Range(0.05f, 2.0f)]
         [SerializeField] private float lockRescanInterval = 0.25f;
@@ -199,7 +199,7 @@ namespace Spacefight.Weapons
             Collider[] hits = Physics.OverlapSphere(transform.position, lockRange, targetMask, QueryTriggerInteraction.Ignore);
 
             Transform best = null;
-            IDamageable bestDamage = null;
+            IDamageable bestDamageable = null;
             int bestPriority = int.MinValue;
             float bestCost = float.MaxValue;
 
@@ -245,7 +245,7 @@ namespace Spacefight.Weapons
                     bestPriority = priority;
                     bestCost = cost;
                     best = target;
-                    bestDamage = damageable;
+                    bestDamageable = damageable;
                 }
             }
 
@@ -263,7 +263,7 @@ namespace Spacefight.Weapons
             // clears it silently.
             bool newlyLocked = best != _lockTarget;
             _lockTarget = best;
-            _lockDamageable = bestDamage;
+            _lockDamageable = bestDamageable;
             if (newlyLocked && best != null)
             {
                 Spacefight.Audio.GameAudio.LockAcquired();

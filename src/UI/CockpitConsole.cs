@@ -170,20 +170,19 @@ namespace Spacefight.UI
 
             // 导弹：弹药格 + 装填进度 + 波次
             var ry = column.y + row + gap;
-            var missileHeader = new Rect(column.x, ry, column.width, row);
-            HudGfx.Text(new Rect(missileHeader.x, missileHeader.y, missileHeader.width * 0.5f, missileHeader.height * 0.34f),
+            var missileRow = new Rect(column.x, ry, column.width, row);
+            HudGfx.Text(new Rect(missileRow.x, missileRow.y, missileRow.width * 0.5f, missileRow.height * 0.34f),
                 "MISSILE", _caption, CyberPalette.Level(CyberPalette.Steel, opacity, 0.95f));
-            HudGfx.Text(new Rect(missileHeader.x + missileHeader.width * 0.5f, missileHeader.y, missileHeader.width * 0.5f, missileHeader.height * 0.34f),
+            HudGfx.Text(new Rect(missileRow.x + missileRow.width * 0.5f, missileRow.y, missileRow.width * 0.5f, missileRow.height * 0.34f),
                 s.MissileStatus, _valueSmall, CyberPalette.Level(s.MissileColor, opacity, 0.98f));
 
             // 弹匣格（装填中显示进度条，否则已装弹实心、空位描边）
-            var cellsRect = new Rect(missileHeader.x, missileHeader.y + missileHeader.height * 0.38f, missileHeader.width, missileHeader.height * 0.26f);
+            var cellsRect = new Rect(missileRow.x, missileRow.y + missileRow.height * 0.38f, missileRow.width, missileRow.height * 0.26f);
             // While reloading, a progress bar replaces the ammo cells.
             if (s.Reloading)
             {
-                var fill = CyberPalette.Level(CyberPalette.Amber, opacity, 0.85f);
                 HudGfx.SegmentedBar(cellsRect, s.ReloadProgress, 22,
-                    fill, CyberPalette.Level(CyberPalette.Amber, opacity, 0.12f), CyberPalette.Level(CyberPalette.Ink, opacity, 0.85f));
+                    CyberPalette.Level(CyberPalette.Amber, opacity, 0.85f), CyberPalette.Level(CyberPalette.Amber, opacity, 0.12f), CyberPalette.Level(CyberPalette.Ink, opacity, 0.85f));
             }
             else
             {
@@ -191,7 +190,7 @@ namespace Spacefight.UI
             }
 
             // 波次 / 威胁
-            HudGfx.Text(new Rect(missileHeader.x, missileHeader.y + missileHeader.height * 0.70f, missileHeader.width, missileHeader.height * 0.28f),
+            HudGfx.Text(new Rect(missileRow.x, missileRow.y + missileRow.height * 0.70f, missileRow.width, missileRow.height * 0.28f),
                 $"WAVE {s.WaveText}   HOSTILES {s.HostileText}", _status, CyberPalette.Level(s.MissionColor, opacity, 0.92f));
         }
 

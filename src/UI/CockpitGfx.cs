@@ -131,9 +131,9 @@ namespace Spacefight.UI
                 float t = startAngle + sweep * (i / (float)ticks);
                 Vector2 d = new Vector2(Mathf.Cos(t * Mathf.Deg2Rad), Mathf.Sin(t * Mathf.Deg2Rad));
                 // Ticks run from 1.08 to 1.22 of the radius, so they sit outside the segment arc.
-                Vector2 outer = center + d * (radius * 1.08f);
-                Vector2 inner = center + d * (radius * 1.22f);
-                HudGfx.Line(outer, inner, Mathf.Max(1f, lineWidth * 0.4f), CyberPalette.Level(CyberPalette.Steel, opacity, 0.6f));
+                Vector2 inner = center + d * (radius * 1.08f);
+                Vector2 outer = center + d * (radius * 1.22f);
+                HudGfx.Line(inner, outer, Mathf.Max(1f, lineWidth * 0.4f), CyberPalette.Level(CyberPalette.Steel, opacity, 0.6f));
             }
 
             // Needle.

@@ -272,11 +272,11 @@ namespace Spacefight.UI
                 ShipMotionSettings m = _ship.Motion;
                 // Both divisors are floored at 1. Throttle maps minSpeed..maxSpeed onto 0..1. For
                 // example, min 20, max 120 and target 70 give 50 / 100 = 0.5.
-                float span = Mathf.Max(1f, m.maxSpeed);
-                float cruise = Mathf.Max(1f, m.maxSpeed - m.minSpeed);
+                float topSpeed = Mathf.Max(1f, m.maxSpeed);
+                float speedRange = Mathf.Max(1f, m.maxSpeed - m.minSpeed);
                 s.SpeedValue = _ship.CurrentSpeed;
-                s.SpeedRatio = Mathf.Clamp01(_ship.CurrentSpeed / span);
-                s.Throttle = Mathf.Clamp01((_ship.TargetSpeed - m.minSpeed) / cruise);
+                s.SpeedRatio = Mathf.Clamp01(_ship.CurrentSpeed / topSpeed);
+                s.Throttle = Mathf.Clamp01((_ship.TargetSpeed - m.minSpeed) / speedRange);
             }
 
             if (_spawner != null)
@@ -378,14 +378,14 @@ namespace Spacefight.UI
                         CyberPalette.Level(CyberPalette.Paper, consoleOpacity, 0.9f));
 
             // 外圈四段旋转的短线，中间留缺口，不闭合成整圆。
-            float gapR = g + len + crosshairRingRadius * s;
+            float ringR = g + len + crosshairRingRadius * s;
             float t = Time.time * 26f;
             for (int i = 0; i < 4; i++)
             {
                 float a0 = (t + i * 90f) * Mathf.Deg2Rad;
                 float a1 = a0 + 34f * Mathf.Deg2Rad;
-                Vector2 p0 = new Vector2(cx + Mathf.Cos(a0) * gapR, cy + Mathf.Sin(a0) * gapR);
-                Vector2 p1 = new Vector2(cx + Mathf.Cos(a1) * gapR, cy + Mathf.Sin(a1) * gapR);
+                Vector2 p0 = new Vector2(cx + Mathf.Cos(a0) * ringR, cy + Mathf.Sin(a0) * ringR);
+                Vector2 p1 = new Vector2(cx + Mathf.Cos(a1) * ringR, cy + Mathf.Sin(a1) * ringR);
                 HudGfx.Line(p0, p1, Mathf.Max(1f, 1.5f * s), CyberPalette.Level(baseCol, consoleOpacity, 0.50f));
             }
         }
@@ -421,8 +421,8 @@ namespace Spacefight.UI
             float size = Mathf.Clamp(Mathf.Abs(s0.y - s1.y) * markerScale, markerMinSize * s, markerMaxSize * s);
 
             // Priority 10 or higher draws as locked: magenta, with the name in upper case.
-            bool locked = _launcher.LockPriority >= 10;
-            Color tCol = locked ? CyberPalette.Magenta : CyberPalette.Cyan;
+            bool highPriority = _launcher.LockPriority >= 10;
+            Color tCol = highPriority ? CyberPalette.Magenta : CyberPalette.Cyan;
             float pulse = 0.72f + 0.28f * Mathf.Sin(Time.time * 6.5f);
 
             HudGfx.Brackets(new Rect(sx - size * 0.5f, sy - size * 0.5f, size, size),
@@ -438,15 +438,15 @@ namespace Spacefight.UI
             float left = sx - w * 0.5f;
             float top0 = sy - size * 0.5f;
             HudGfx.Text(new Rect(left, top0 - 40f * s, w, 18f * s),
-                        locked ? target.name.ToUpperInvariant() : target.name, _markerText, CyberPalette.Level(tCol, consoleOpacity, pulse));
+                        highPriority ? target.name.ToUpperInvariant() : target.name, _markerText, CyberPalette.Level(tCol, consoleOpacity, pulse));
             HudGfx.Text(new Rect(left, top0 - 22f * s, w, 18f * s),
                         $"{_launcher.LockDistance:F0} m", _markerText, CyberPalette.Level(CyberPalette.Steel, consoleOpacity, 0.9f));
 
-            var hp = target.GetComponent<Health>();
+            var targetHealth = target.GetComponent<Health>();
             // The hull bar only appears for targets that carry a Health component.
-            if (hp != null)
+            if (targetHealth != null)
                 HudGfx.SegmentedBar(new Rect(sx - size * 0.5f - 6f * s, sy + size * 0.5f + 9f * s, size + 12f * s, 5f * s),
-                                    hp.Normalized, 10,
+                                    targetHealth.Normalized, 10,
                                     CyberPalette.Level(tCol, consoleOpacity, 0.95f),
                                     CyberPalette.Level(tCol, consoleOpacity, 0.18f),
                                     CyberPalette.Level(CyberPalette.Ink, consoleOpacity, 0.8f));

@@ -369,35 +369,35 @@ namespace Spacefight.UI
             float cy = Screen.height * 0.5f;
 
             // 动态散布：速度越快准星四臂越外展。纯视觉，不牵动任何瞄准数学
-            float response = 0f;
-            // Requiring MaxSpeed above 1 avoids dividing by zero or near zero. response is clamped
+            float speedRatio = 0f;
+            // Requiring MaxSpeed above 1 avoids dividing by zero or near zero. speedRatio is clamped
             // to 0..1, so overspeed does not spread the arms past crosshairSpread.
             if (_ship != null && _ship.MaxSpeed > 1f)
             {
-                response = Mathf.Clamp01(_ship.CurrentSpeed / _ship.MaxSpeed);
+                speedRatio = Mathf.Clamp01(_ship.CurrentSpeed / _ship.MaxSpeed);
             }
 
             // With no cannon the crosshair counts as ready and stays cyan. It turns amber only
             // while the cannon is cooling down.
             Color tone = (_cannon == null || _cannon.IsReady) ? CyberPalette.Cyan : CyberPalette.Amber;
-            // halo is the distance from the centre to the inner end of each arm. At half speed
+            // gap is the distance from the centre to the inner end of each arm. At half speed
             // with the defaults: 8 + 0.5 × 10 = 13, so the arms span 13 to 25 px.
-            float halo = crosshairGap + response * crosshairSpread;
+            float gap = crosshairGap + speedRatio * crosshairSpread;
             float length = crosshairLength;
             const float thickness = 2f;
 
             // 四臂
-            HudGfx.Fill(new Rect(cx - thickness * 0.5f, cy - halo - length, thickness, length), Tx(tone, 0.95f));
-            HudGfx.Fill(new Rect(cx - thickness * 0.5f, cy + halo, thickness, length), Tx(tone, 0.95f));
-            HudGfx.Fill(new Rect(cx - halo - length, cy - thickness * 0.5f, length, thickness), Tx(tone, 0.95f));
-            HudGfx.Fill(new Rect(cx + halo, cy - thickness * 0.5f, length, thickness), Tx(tone, 0.95f));
+            HudGfx.Fill(new Rect(cx - thickness * 0.5f, cy - gap - length, thickness, length), Tx(tone, 0.95f));
+            HudGfx.Fill(new Rect(cx - thickness * 0.5f, cy + gap, thickness, length), Tx(tone, 0.95f));
+            HudGfx.Fill(new Rect(cx - gap - length, cy - thickness * 0.5f, length, thickness), Tx(tone, 0.95f));
+            HudGfx.Fill(new Rect(cx + gap, cy - thickness * 0.5f, length, thickness), Tx(tone, 0.95f));
 
             // 中心光晕与亮点
             HudGfx.Glow(new Rect(cx - 11, cy - 11, 22, 22), Tx(tone, 0.3f));
             HudGfx.Fill(new Rect(cx - 1.5f, cy - 1.5f, 3f, 3f), Tx(CyberPalette.Paper, 0.9f));
 
             // 外圈旋转虚线参考圆
-            float rr = halo + length + crosshairRingRadius;
+            float rr = gap + length + crosshairRingRadius;
             // The ring turns at 26 degrees per second. It has four 34-degree arcs spaced 90
             // degrees apart.
             float spin = Time.time * 26f;
@@ -491,7 +491,7 @@ namespace Spacefight.UI
             }
 
             Rect panel = new Rect(28, Screen.height - 28 - 104, 306, 104);
-            float pad = panel.x + 16;
+            float contentX = panel.x + 16;
             float barWidth = panel.width - 32;
 
             HudGfx.ChamferPanel(panel, Op(CyberPalette.Ink, 0.8f), Op(CyberPalette.Cyan, 0.85f));
@@ -502,11 +502,11 @@ namespace Spacefight.UI
             // Hull colour bands: cyan above 55%, amber above 25%, magenta at 25% or below.
             Color hullColor = hullNorm > 0.55f ? CyberPalette.Cyan : (hullNorm > 0.25f ? CyberPalette.Amber : CyberPalette.Magenta);
 
-            DrawText(new Rect(pad, panel.y + 7, 160, 18), "HULL", _caption, Tx(CyberPalette.Steel, 0.95f));
+            DrawText(new Rect(contentX, panel.y + 7, 160, 18), "HULL", _caption, Tx(CyberPalette.Steel, 0.95f));
             DrawText(new Rect(panel.xMax - 16 - 160, panel.y + 7, 160, 18),
                      $"{_health.Current:F0} / {_health.Max:F0}", _valueRight, Tx(hullColor, 0.98f));
 
-            Rect hullBar = new Rect(pad, panel.y + 27, barWidth, 13);
+            Rect hullBar = new Rect(contentX, panel.y + 27, barWidth, 13);
             HudGfx.SegmentedBar(hullBar, hullNorm, 14, Op(hullColor, 0.95f), Op(hullColor, 0.14f), Op(CyberPalette.Ink, 0.85f));
             HudGfx.Glow(new Rect(hullBar.x - 4, hullBar.y - 5, hullBar.width + 8, hullBar.height + 10), Op(hullColor, 0.1f));
 
@@ -535,10 +535,10 @@ namespace Spacefight.UI
                 shieldValue = $"{_shield.Current:F0} / {_shield.Max:F0}";
             }
 
-            DrawText(new Rect(pad, panel.y + 45, 160, 18), "SHIELD", _caption, Tx(shieldColor, 0.95f));
+            DrawText(new Rect(contentX, panel.y + 45, 160, 18), "SHIELD", _caption, Tx(shieldColor, 0.95f));
             DrawText(new Rect(panel.xMax - 16 - 160, panel.y + 45, 160, 18), shieldValue, _valueRight, Tx(shieldColor, 0.98f));
 
-            Rect shieldBar = new Rect(pad, panel.y + 64, barWidth, 13);
+            Rect shieldBar = new Rect(contentX, panel.y + 64, barWidth, 13);
             // With no shield component the bar draws empty.
             float shieldNorm = _shield != null ? _shield.Normalized : 0f;
             HudGfx.SegmentedBar(shieldBar, shieldNorm, 14, Op(shieldColor, 0.9f), Op(CyberPalette.LimeDim, 0.5f), Op(CyberPalette.Ink, 0.85f));
@@ -575,7 +575,7 @@ namespace Spacefight.UI
                 statusColor = CyberPalette.Steel;
             }
 
-            DrawText(new Rect(pad, panel.y + 84, barWidth, 16), status, _caption, Tx(statusColor, 0.9f));
+            DrawText(new Rect(contentX, panel.y + 84, barWidth, 16), status, _caption, Tx(statusColor, 0.9f));
         }
 
         // ================================================================
@@ -585,7 +585,7 @@ namespace Spacefight.UI
         private void DrawWeaponsPanel()
         {
             Rect panel = new Rect(Screen.width - 28 - 306, Screen.height - 28 - 104, 306, 104);
-            float pad = panel.x + 16;
+            float contentX = panel.x + 16;
             float barWidth = panel.width - 32;
 
             HudGfx.ChamferPanel(panel, Op(CyberPalette.Ink, 0.8f), Op(CyberPalette.Amber, 0.85f));
@@ -598,10 +598,10 @@ namespace Spacefight.UI
                 ? "N/A"
                 : (cannonReady ? "READY" : $"CYCLE {_cannon.CooldownRemaining:F2}s");
 
-            DrawText(new Rect(pad, panel.y + 7, 160, 18), "CANNON", _caption, Tx(CyberPalette.Steel, 0.95f));
+            DrawText(new Rect(contentX, panel.y + 7, 160, 18), "CANNON", _caption, Tx(CyberPalette.Steel, 0.95f));
             DrawText(new Rect(panel.xMax - 16 - 160, panel.y + 7, 160, 18), cannonValue, _valueRight, Tx(cannonColor, 0.98f));
 
-            Rect cannonBar = new Rect(pad, panel.y + 27, barWidth, 13);
+            Rect cannonBar = new Rect(contentX, panel.y + 27, barWidth, 13);
             // With no cannon the cooldown bar draws full.
             float cannonNorm = _cannon != null ? _cannon.CooldownNormalized : 1f;
             HudGfx.SegmentedBar(cannonBar, cannonNorm, 20, Op(cannonColor, 0.9f), Op(cannonColor, 0.12f), Op(CyberPalette.Ink, 0.85f));
@@ -618,7 +618,7 @@ namespace Spacefight.UI
                 ? "N/A"
                 : (reloading ? $"RELOAD {_launcher.ReloadRemaining:F1}s" : $"{ammo} / {magazine}");
 
-            DrawText(new Rect(pad, panel.y + 45, 160, 18), "MISSILE", _caption, Tx(CyberPalette.Steel, 0.95f));
+            DrawText(new Rect(contentX, panel.y + 45, 160, 18), "MISSILE", _caption, Tx(CyberPalette.Steel, 0.95f));
             DrawText(new Rect(panel.xMax - 16 - 160, panel.y + 45, 160, 18), missileValue, _valueRight, Tx(missileColor, 0.98f));
 
             // While reloading, the progress bar takes the slot row's place and the method returns
@@ -626,9 +626,9 @@ namespace Spacefight.UI
             if (reloading)
             {
                 // 换弹进度条：等着装弹时看得到还要等多久，对齐炮弹 CYCLE 的做法
-                HudGfx.SegmentedBar(new Rect(pad, panel.y + 64, barWidth, 13), _launcher.ReloadProgress, 24,
+                HudGfx.SegmentedBar(new Rect(contentX, panel.y + 64, barWidth, 13), _launcher.ReloadProgress, 24,
                     Op(CyberPalette.Amber, 0.85f), Op(CyberPalette.Amber, 0.12f), Op(CyberPalette.Ink, 0.85f));
-                DrawText(new Rect(pad, panel.y + 84, barWidth, 16), "LOADING MAGAZINE", _caption, Tx(CyberPalette.Amber, 0.9f));
+                DrawText(new Rect(contentX, panel.y + 84, barWidth, 16), "LOADING MAGAZINE", _caption, Tx(CyberPalette.Amber, 0.9f));
                 return;
             }
 
@@ -637,10 +637,10 @@ namespace Spacefight.UI
             // Slot width is clamped to 5..16 px. With the 274 px bar and 6 rounds: (274 − 25) / 6
             // ≈ 41.5, which clamps to 16.
             float slotWidth = Mathf.Clamp((barWidth - slotGap * (magazine - 1)) / magazine, 5f, 16f);
-            float startX = pad;
+            float slotX = contentX;
             for (int i = 0; i < magazine; i++)
             {
-                Rect slot = new Rect(startX, panel.y + 64, slotWidth, 13);
+                Rect slot = new Rect(slotX, panel.y + 64, slotWidth, 13);
                 if (i < ammo)
                 {
                     HudGfx.Fill(slot, Op(missileColor, 0.92f));
@@ -651,13 +651,13 @@ namespace Spacefight.UI
                     HudGfx.Frame(slot, Op(missileColor, 0.35f), 1f);
                 }
 
-                startX += slotWidth + slotGap;
+                slotX += slotWidth + slotGap;
             }
 
             // 锁定状态
             if (_launcher != null)
             {
-                DrawText(new Rect(pad, panel.y + 84, barWidth, 16),
+                DrawText(new Rect(contentX, panel.y + 84, barWidth, 16),
                          $"LOCK {(_launcher.HasLock ? "ACQUIRED" : "SEARCHING")}",
                          _caption, Tx(_launcher.HasLock ? CyberPalette.Magenta : CyberPalette.Steel, 0.9f));
             }
@@ -677,7 +677,7 @@ namespace Spacefight.UI
             Rect panel = new Rect(Screen.width * 0.5f - 180, 28, 360, 44);
             HudGfx.ChamferPanel(panel, Op(CyberPalette.Ink, 0.8f), Op(CyberPalette.Cyan, 0.8f));
 
-            float pad = panel.x + 16;
+            float contentX = panel.x + 16;
             string waveText = _spawner.AllWavesCleared
                 ? "WAVE COMPLETE"
                 : $"WAVE {Mathf.Max(1, _spawner.WaveIndex)} / {_spawner.TotalWaves}";
@@ -687,7 +687,7 @@ namespace Spacefight.UI
             int alive = _spawner.AliveCount;
             Color aliveColor = alive > 0 ? CyberPalette.Magenta : CyberPalette.Steel;
 
-            DrawText(new Rect(pad, panel.y + 13, 200, 20), waveText, _value, Tx(waveColor, 0.98f));
+            DrawText(new Rect(contentX, panel.y + 13, 200, 20), waveText, _value, Tx(waveColor, 0.98f));
             DrawText(new Rect(panel.xMax - 16 - 200, panel.y + 13, 200, 20), $"HOSTILES {alive}", _valueRight, Tx(aliveColor, 0.98f));
 
             // 两栏之间的细分隔
@@ -729,15 +729,15 @@ namespace Spacefight.UI
             DrawText(new Rect(cx - 320, centerY + 30, 640, 26), victory ? "ALL HOSTILES DESTROYED" : "HULL INTEGRITY LOST", _subtitle, Tx(CyberPalette.Paper, 0.85f * eased));
 
             // 标题两侧强调线
-            float lineInset = Mathf.Lerp(0f, 140f, eased);
+            float lineLength = Mathf.Lerp(0f, 140f, eased);
             // The accent lines begin 120 px either side of the centre and grow outward to 140 px
             // long. They are skipped while still under 1 px.
-            if (lineInset > 1f)
+            if (lineLength > 1f)
             {
-                Color gold = Op(result, 0.7f * eased);
+                Color lineColor = Op(result, 0.7f * eased);
                 float lineY = centerY + 26f;
-                HudGfx.Fill(new Rect(cx - lineInset - 120, lineY, lineInset, 2), gold);
-                HudGfx.Fill(new Rect(cx + 120, lineY, lineInset, 2), gold);
+                HudGfx.Fill(new Rect(cx - lineLength - 120, lineY, lineLength, 2), lineColor);
+                HudGfx.Fill(new Rect(cx + 120, lineY, lineLength, 2), lineColor);
             }
 
             // 底部提示小字

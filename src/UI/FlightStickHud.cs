@@ -182,20 +182,20 @@ namespace Spacefight.UI
 
             // Values of 0.01 s or less are treated as "no auto-center" and drop the suffix from
             // the hint.
-            string ac = stick.AutoCenterFullSeconds > 0.01f
+            string autoCenterSuffix = stick.AutoCenterFullSeconds > 0.01f
                 ? "   ·   RELEASE = " + stick.AutoCenterFullSeconds.ToString("0.0") + "s AUTO-CENTER" : "";
             string hint = atLimit
-                ? "STICK AT LIMIT   ·   " + KeyName(stick.RecenterKey) + " = CENTER" + ac
-                : KeyName(stick.RecenterKey) + " = CENTER STICK   ·   " + KeyName(stick.EngageKey) + " = MOUSE FLIGHT OFF" + ac;
+                ? "STICK AT LIMIT   ·   " + KeyName(stick.RecenterKey) + " = CENTER" + autoCenterSuffix
+                : KeyName(stick.RecenterKey) + " = CENTER STICK   ·   " + KeyName(stick.EngageKey) + " = MOUSE FLIGHT OFF" + autoCenterSuffix;
             HudGfx.Text(new Rect(center.x - 300, center.y + range + 18, 600, 20), hint, _caption,
                 CyberPalette.Alpha(CyberPalette.Steel, 0.65f));
         }
 
         /// <summary>四个十字刻度 = 上下左右的舵量上限。</summary>
-        private void DrawLimits(Vector2 center, float reach, Color key, float magnitude)
+        private void DrawLimits(Vector2 center, float reach, Color accent, float magnitude)
         {
             Color tick = CyberPalette.Alpha(CyberPalette.Steel, 0.28f);
-            Color active = CyberPalette.Alpha(key, 0.3f + 0.45f * magnitude);
+            Color active = CyberPalette.Alpha(accent, 0.3f + 0.45f * magnitude);
             for (int i = 0; i < 4; i++)
             {
                 float angle = i * 90f * Mathf.Deg2Rad;

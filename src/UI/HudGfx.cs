@@ -154,7 +154,7 @@ namespace Spacefight.UI
             Color prev = GUI.color;
             GUI.color = color;
             GUI.DrawTextureWithTexCoords(rect, _scanline,
-                new Rect(0f, 0f, 1f, rect.height / (TexSize / (float)TexSize * ScanlineHeight * spacing)));
+                new Rect(0f, 0f, 1f, rect.height / (ScanlineHeight * spacing)));
             GUI.color = prev;
         }
 

@@ -202,11 +202,11 @@ namespace Spacefight.Audio
                 AddDampedSine(b, arp[i], 0.34f, 0.46f, at);
                 AddDampedSine(b, arp[i] * 2f, 0.22f, 0.13f, at); // octave shimmer per note
             }
-            int triadAt = Samples(0.34f);                            // triad enters just after the arpeggio
-            AddDampedSine(b, 261.63f, 0.85f, 0.26f, triadAt);        // C4
-            AddDampedSine(b, 329.63f, 0.85f, 0.22f, triadAt);        // E4
-            AddDampedSine(b, 392.00f, 0.85f, 0.20f, triadAt);        // G4
-            AddDampedSine(b, 523.25f, 0.85f, 0.16f, triadAt);        // C5 octave bell
+            int triadAt = Samples(0.34f);                        // triad enters just after the arpeggio
+            AddDampedSine(b, 261.63f, 0.85f, 0.26f, triadAt);    // C4
+            AddDampedSine(b, 329.63f, 0.85f, 0.22f, triadAt);    // E4
+            AddDampedSine(b, 392.00f, 0.85f, 0.20f, triadAt);    // G4
+            AddDampedSine(b, 523.25f, 0.85f, 0.16f, triadAt);    // C5 octave bell
             FadeTail(b, 0.30f);
             return Finish("Sfx_Victory", b);
         }
